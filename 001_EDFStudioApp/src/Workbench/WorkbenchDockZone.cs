@@ -1,0 +1,11 @@
+namespace EDFStudio.App.Workbench;
+
+/// <summary>
+/// Side of the workbench a tool pane docks into.
+/// </summary>
+public enum WorkbenchDockZone
+{
+    Right,
+    Bottom,
+    Left,
+}
