@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SharpEDFlib.Helpers;
+using SharpEDFlib.Interop;
 
 namespace SharpEDFlib
 {
@@ -209,6 +211,93 @@ namespace SharpEDFlib
                 SizeInBytes = SizeInBytes
             };
         }
+
+        #region Static Methods
+
+        /// <summary>
+        /// Builds the header from the native header struct. The native side counts durations in
+        /// units of 100 nanoseconds and lists only the data signals; totalSignalCount includes the
+        /// annotation signals.
+        /// </summary>
+        public static unsafe EDFHeader FromRawHeader(ref Interop.Header hdr, int totalSignalCount)
+        {
+            var signals = new Signal()
+            {
+                Labels = new List<string>(),
+                TransducerTypes = new List<string>(),
+                PhysicalDimensions = new List<string>(),
+                PhysicalMinimums = new List<double>(),
+                PhysicalMaximums = new List<double>(),
+                DigitalMinimums = new List<int>(),
+                DigitalMaximums = new List<int>(),
+                VScaleFactors = new List<double>(),
+                VOffsets = new List<double>(),
+                Prefilterings = new List<string>(),
+                SampleCountPerDataRecords = new List<int>(),
+                TotalSamples = new List<int>()
+            };
+
+            fixed (Interop.SignalHeader* pSignals = &hdr.signalparam.e0)
+            {
+                for (var i = 0; i < hdr.edfsignals; i++)
+                {
+                    var signal = pSignals + i;
+                    signals.Labels.Add(StringHelper.CStrToString(signal->label, true));
+                    signals.TransducerTypes.Add(StringHelper.CStrToString(signal->transducer, true));
+                    signals.PhysicalDimensions.Add(StringHelper.CStrToString(signal->physdimension, true));
+                    signals.PhysicalMinimums.Add(signal->phys_min);
+                    signals.PhysicalMaximums.Add(signal->phys_max);
+                    signals.DigitalMinimums.Add(signal->dig_min);
+                    signals.DigitalMaximums.Add(signal->dig_max);
+                    var vScale = EDFTool.CalculateVScale(signal->phys_min, signal->phys_max, signal->dig_min, signal->dig_max);
+                    signals.VScaleFactors.Add(vScale);
+                    signals.VOffsets.Add(EDFTool.CalculateDigitalOffset(signal->phys_max, signal->dig_max, vScale));
+                    signals.Prefilterings.Add(StringHelper.CStrToString(signal->prefilter, true));
+                    signals.SampleCountPerDataRecords.Add(signal->smp_in_datarecord);
+                    signals.TotalSamples.Add((int)signal->smp_in_file);
+                }
+            }
+
+            var timeUnitsPerMillisecond = EDF.EDFLIB_TIME_DIMENSION / 1000;
+            fixed (Interop.Header* p = &hdr)
+            {
+                return new EDFHeader()
+                {
+                    PatientID = StringHelper.CStrToString(p->patient, true),
+                    PatientCode = StringHelper.CStrToString(p->patientcode, true),
+                    Sex = StringHelper.CStrToString(p->sex, true),
+                    DOB = StringHelper.CStrToString(p->birthdate, true),
+                    BirthdateYear = p->birthdate_year,
+                    BirthdateMonth = p->birthdate_month,
+                    BirthdateDay = p->birthdate_day,
+                    PatientName = StringHelper.CStrToString(p->patient_name, true),
+                    PatientAdditional = StringHelper.CStrToString(p->patient_additional, true),
+                    RecordID = StringHelper.CStrToString(p->recording, true),
+                    AdminCode = StringHelper.CStrToString(p->admincode, true),
+                    Technician = StringHelper.CStrToString(p->technician, true),
+                    Equipment = StringHelper.CStrToString(p->equipment, true),
+                    RecordingAdditional = StringHelper.CStrToString(p->recording_additional, true),
+
+                    RecordStartDateTime = new DateTime(p->startdate_year, p->startdate_month, p->startdate_day,
+                        p->starttime_hour, p->starttime_minute, p->starttime_second)
+                        .AddTicks(p->starttime_subsecond * TimeSpan.TicksPerSecond / EDF.EDFLIB_TIME_DIMENSION),
+                    DataRecordCount = (int)p->datarecords_in_file,
+                    FileType = (EDFileType)p->filetype,
+
+                    DataRecordDurationInMilliseconds = (int)(p->datarecord_duration / timeUnitsPerMillisecond),
+                    DataRecordDurationInSeconds = (double)p->datarecord_duration / EDF.EDFLIB_TIME_DIMENSION,
+                    SignalCount = p->edfsignals,
+                    TotalSignalCount = totalSignalCount,
+                    FileDurationInMilliseconds = (int)(p->file_duration / timeUnitsPerMillisecond),
+                    FileDurationInSeconds = (double)p->file_duration / EDF.EDFLIB_TIME_DIMENSION,
+
+                    Signals = signals,
+                    SizeInBytes = EDFHeaderReader.EDFHeaderSizeInBytes * (totalSignalCount + 1)
+                };
+            }
+        }
+
+        #endregion
 
         #region Signal
 
