@@ -93,7 +93,7 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
             // Build recording metadata
             Recording = new RecordingMetadata
             {
-                FileType = "EDF",
+                FileType = GetFileType(filePath, header),
                 Version = header.Version,
                 PatientId = header.PatientId,
                 RecordingId = header.RecordingId,
@@ -176,7 +176,7 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
         {
             _logger.LogError("Access denied opening EDF file: " + filePath, ex);
             throw CreateDiagnosticException(
-                EdfDiagnosticKind.AccessDenied,
+                EdfDiagnosticKind.FileAccess,
                 filePath,
                 "Access to the file was denied.",
                 "Access to the file was denied. Please check that you have permission to read this file.",
@@ -198,7 +198,7 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
             // and reports them all as AccessDenied.
             _logger.LogError("File access error opening EDF file: " + filePath, ex);
             throw CreateDiagnosticException(
-                EdfDiagnosticKind.AccessDenied,
+                EdfDiagnosticKind.FileAccess,
                 filePath,
                 "Unable to access the file: " + ex.Message,
                 "The file could not be read. Please check that it is not locked by another application and try again.",
@@ -257,7 +257,7 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
         {
             _logger.LogError($"Error reading physical samples from channel {channelIndex}: {ex.Message}", ex);
             throw CreateDiagnosticException(
-                EdfDiagnosticKind.SignalRead,
+                EdfDiagnosticKind.SampleRead,
                 _currentFilePath,
                 $"Failed to read physical samples from channel {channelIndex}: {ex.Message}",
                 "Signal samples could not be read from this file.",
@@ -301,7 +301,7 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
         {
             _logger.LogError($"Error reading digital samples from channel {channelIndex}: {ex.Message}", ex);
             throw CreateDiagnosticException(
-                EdfDiagnosticKind.SignalRead,
+                EdfDiagnosticKind.SampleRead,
                 _currentFilePath,
                 $"Failed to read digital samples from channel {channelIndex}: {ex.Message}",
                 "Signal samples could not be read from this file.",
@@ -362,8 +362,8 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
         // HeaderBytes is taken from a fresh header read on every call.
         int headerBytes = _headerReader.Read(_currentFilePath).HeaderBytes;
 
-        // 16-bit (2 bytes) per sample.
-        int bytesPerSample = 2;
+        // EDF stores 16-bit (2 bytes) samples, BDF 24-bit (3 bytes) samples.
+        int bytesPerSample = GetBytesPerSample(_currentFilePath);
 
         // Calculate bytes per data record for this channel
         int samplesPerRecord = channel.SamplesPerRecord;
@@ -457,9 +457,11 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
                         break;
                     }
 
-                    // Low byte first, then high byte. The short cast sign-extends, so bytes 0x10,
-                    // 0xFF give -240 and not 65296.
-                    short digitalValue = (short)((sampleBytes[1] << 8) | sampleBytes[0]);
+                    // Low byte first. The short cast sign-extends, so bytes 0x10, 0xFF give -240
+                    // and not 65296; a 3-byte BDF sample is sign-extended by the arithmetic shift.
+                    int digitalValue = bytesPerSample == 3
+                        ? ((sampleBytes[2] << 24) | (sampleBytes[1] << 16) | (sampleBytes[0] << 8)) >> 8
+                        : (short)((sampleBytes[1] << 8) | sampleBytes[0]);
                     result[resultIndex + i] = digitalValue;
                     samplesRead++;
                 }
@@ -533,7 +535,7 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
         {
             _logger.LogError("Error reading annotations: " + ex.Message, ex);
             throw CreateDiagnosticException(
-                EdfDiagnosticKind.AnnotationRead,
+                EdfDiagnosticKind.AnnotationParse,
                 _currentFilePath,
                 "Failed to read EDF+ annotations: " + ex.Message,
                 "Annotations could not be read from this file.",
@@ -574,11 +576,11 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
             : 0;
         if (totalRecords > 0)
         {
-            progress?.Report(EdfOperationProgress.Determinate(EdfOperationKind.AnnotationParse, 0, totalRecords));
+            progress?.Report(EdfOperationProgress.Determinate(EdfOperationKind.AnnotationScan, 0, totalRecords));
         }
         else
         {
-            progress?.Report(EdfOperationProgress.Indeterminate(EdfOperationKind.AnnotationParse));
+            progress?.Report(EdfOperationProgress.Indeterminate(EdfOperationKind.AnnotationScan));
         }
 
         long completedRecords = 0;
@@ -599,7 +601,7 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
                     if (completedRecords < totalRecords && completedRecords % AnnotationProgressReportStride == 0)
                     {
                         progress?.Report(EdfOperationProgress.Determinate(
-                            EdfOperationKind.AnnotationParse,
+                            EdfOperationKind.AnnotationScan,
                             completedRecords,
                             totalRecords));
                     }
@@ -618,7 +620,7 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
         if (totalRecords > 0)
         {
             progress?.Report(EdfOperationProgress.Determinate(
-                EdfOperationKind.AnnotationParse,
+                EdfOperationKind.AnnotationScan,
                 totalRecords,
                 totalRecords));
         }
@@ -649,9 +651,8 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
         {
             using (FileStream fs = File.OpenRead(_currentFilePath))
             {
-                const int bytesPerSample = 2; // EDF uses 16-bit samples
-                // This is the same record layout as the digital reader. Here bytesPerSample is
-                // fixed at 2 for every channel.
+                int bytesPerSample = GetBytesPerSample(_currentFilePath);
+                // This is the same record layout as the digital reader.
                 long bytesPerRecord = Channels.Sum(c => (long)c.SamplesPerRecord) * bytesPerSample;
                 if (bytesPerRecord <= 0 || channel.SamplesPerRecord <= 0)
                     return annotations;
@@ -858,11 +859,25 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
             !extension.Equals(".bdf", StringComparison.OrdinalIgnoreCase))
         {
             throw CreateDiagnosticException(
-                EdfDiagnosticKind.UnsupportedFileType,
+                EdfDiagnosticKind.UnsupportedFormat,
                 filePath,
                 $"Unsupported file extension '{extension}'.",
                 "This file type is not supported. Please select an EDF, EDF+, BDF, or BDF+ file.");
         }
+    }
+
+    private static int GetBytesPerSample(string filePath) =>
+        Path.GetExtension(filePath).Equals(".bdf", StringComparison.OrdinalIgnoreCase) ? 3 : 2;
+
+    /// <summary>
+    /// EDF or BDF by the sample width; a file with an annotation signal is EDF+ or BDF+.
+    /// </summary>
+    private static string GetFileType(string filePath, EdfHeader header)
+    {
+        string family = GetBytesPerSample(filePath) == 3 ? "BDF" : "EDF";
+        bool hasAnnotationSignal = header.Signals.Any(
+            signal => signal.Label.Contains("Annotations", StringComparison.OrdinalIgnoreCase));
+        return hasAnnotationSignal ? family + "+" : family;
     }
 
     private static EdfLoadException CreateDiagnosticException(

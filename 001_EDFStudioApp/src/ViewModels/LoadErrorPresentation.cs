@@ -50,19 +50,19 @@ public static class LoadErrorPresentation
         EdfDiagnosticKind.UnsupportedFormat => (
             "Unsupported file format",
             "Confirm the file is a supported EDF/EDF+/BDF/BDF+ recording, or open a different file."),
-        EdfDiagnosticKind.MalformedHeader => (
+        EdfDiagnosticKind.InvalidHeader => (
             "Malformed recording header",
             "Check whether the file is complete and not truncated, then retry — or open a different file."),
-        EdfDiagnosticKind.DataReadFailure => (
+        EdfDiagnosticKind.SampleRead => (
             "Could not read recording data",
             "The file may be truncated or malformed. Retry, or open a different file."),
-        EdfDiagnosticKind.AnnotationReadFailure => (
+        EdfDiagnosticKind.AnnotationParse => (
             "Could not read annotations",
             "The annotation data appears malformed. Retry, or open a different file."),
         EdfDiagnosticKind.FileNotFound => (
             "File not found",
             "Confirm the file still exists and has not been moved, then retry — or open a different file."),
-        EdfDiagnosticKind.FileAccessDenied => (
+        EdfDiagnosticKind.FileAccess => (
             "File is not accessible",
             "Confirm you have permission to read the file and that it is not open in another program, then retry."),
         _ => (

@@ -435,7 +435,7 @@ public static class EDF
     public static unsafe extern int edf_blockwrite_digital_samples(int handle, int* buf);
 
 /* Use this function to add annotations while writing an BDF+ or EDF+ file.
- * onset and duration are in units of EDFLIB_TIME_DIMENSION (100 nanoSeconds).
+ * onset and duration are in microseconds.
  */
 
     [DllImport("EDFlib", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
@@ -448,7 +448,7 @@ public static class EDF
     public static unsafe extern int edfwrite_annotation_utf8(int handle, long onset, long duration, sbyte* description);
 
 /* Use this function to add annotations while writing an BDF+ or EDF+ file.
- * onset and duration are in units of EDFLIB_TIME_DIMENSION (100 nanoSeconds).
+ * onset and duration are in microseconds.
 */
 
     [DllImport("EDFlib", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
