@@ -108,13 +108,13 @@ public static class TwoPointTimeDeltaCalculator
         }
 
         // Directed from first to second: first at 2.5 s and second at 1.0 s give -1.5 s, direction
-        // Earlier, duration 1.5 s.
+        // Reverse, duration 1.5 s.
         double secondsDelta = second.Time.Seconds - first.Time.Seconds;
         if (secondsDelta == 0d) secondsDelta = 0d; // also normalizes -0.0 to +0.0
         TimeDelta magnitude = TimeDelta.FromSeconds(Math.Abs(secondsDelta));
         TimeDeltaDirection direction = secondsDelta > 0d
-            ? TimeDeltaDirection.Later
-            : secondsDelta < 0d ? TimeDeltaDirection.Earlier : TimeDeltaDirection.Equal;
+            ? TimeDeltaDirection.Forward
+            : secondsDelta < 0d ? TimeDeltaDirection.Reverse : TimeDeltaDirection.Equal;
         return TimeDeltaResult.Resolved(owner, revision, first, second, secondsDelta, magnitude, direction);
     }
 }

@@ -1,4 +1,4 @@
-namespace EDFStudio.Core.Models;
+namespace EDFStudio.Core.Edf;
 
 public class SignalWindow
 {
