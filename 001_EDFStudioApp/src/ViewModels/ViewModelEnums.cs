@@ -86,56 +86,11 @@ public enum ChannelAction
     MoveToTop
 }
 
-public enum ChannelGroupKind
-{
-    /// <summary>
-    /// Flat is first and is the zero value of ChannelGroupKind.
-    /// </summary>
-    Flat,
-    Pinned,
-    Unit,
-    NoUnit,
-    Annotations
-}
-
-public enum ChannelGrouping
-{
-    None,
-    ByPhysicalUnit
-}
-
-public enum ChannelInspectionKind
-{
-    Empty,
-    MultiSelection,
-    Single
-}
-
-public enum ChannelKindFilter
-{
-    All,
-    Signals,
-    Annotations
-}
-
-public enum ChannelRowKind
-{
-    Signal,
-    Annotation
-}
-
 public enum ChannelTreeRowKind
 {
     StandaloneChannel,
     Group,
     GroupMember
-}
-
-public enum ChannelVisibilityFilter
-{
-    All,
-    Visible,
-    Hidden
 }
 
 public enum ChannelVisualizationSettingsApplyResult
@@ -184,12 +139,6 @@ public enum InteractionTool
     Point,
     TwoPoint,
     Region
-}
-
-public enum MeasurementCopyKind
-{
-    Summary,
-    Table
 }
 
 /// <summary>
