@@ -76,8 +76,8 @@ public sealed class AdjacentWaveformPrefetcher
                 plan.SampleCount,
                 cancellationToken).ConfigureAwait(false);
 
-        // Any result other than Loaded, such as data already cached, lets the loop move on to the
+        // Any result other than Cached, such as data already available, lets the loop move on to the
         // next channel.
-        return result == DecodedWindowPrefetchResult.Loaded;
+        return result == DecodedWindowPrefetchResult.Cached;
     }
 }

@@ -71,10 +71,10 @@ public static class AnnotationOverlayMapper
             }
 
             overlays.Add(new AnnotationOverlay(
-                OnsetSeconds: onset,
-                DurationSeconds: duration,
-                Text: annotation.Text ?? string.Empty,
-                SourceIndex: sourceIndex));
+                onsetSeconds: onset,
+                durationSeconds: duration,
+                text: annotation.Text ?? string.Empty,
+                sourceIndex: sourceIndex));
         }
 
         // Ties in onset fall back to source order, making the result deterministic since List.Sort

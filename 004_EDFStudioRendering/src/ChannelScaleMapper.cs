@@ -28,13 +28,13 @@ public static class ChannelScaleMapper
         (double lower, double upper, bool fallback, bool constant) range =
             ComputeRange(series.Ys);
         return new ChannelScalePresentation(
-            SignalChannelId: series.ChannelLabel,
-            PhysicalDimension: series.PhysicalDimension,
-            Mode: ChannelScaleMode.AutomaticIndependent,
-            LowerLimit: range.lower,
-            UpperLimit: range.upper,
-            UsesFallbackRange: range.fallback,
-            IsConstantSignal: range.constant);
+            channelLabel: series.ChannelLabel,
+            physicalDimension: series.PhysicalDimension,
+            mode: ChannelScaleMode.AutomaticIndependent,
+            rangeMin: range.lower,
+            rangeMax: range.upper,
+            isEmpty: range.fallback,
+            isConstant: range.constant);
     }
 
     /// <summary>

@@ -44,7 +44,7 @@ public sealed class ChannelScalePresentation : IEquatable<ChannelScalePresentati
     /// <summary>Screen-reader text including the unit and the scale mode.</summary>
     public string AccessibleDescription =>
         $"{ChannelLabel}{(HasUnit ? ", unit " + PhysicalDimension : string.Empty)}, " +
-        $"{(Mode == ChannelScaleMode.Automatic ? "automatic independent amplitude scale" : Mode.ToString())}";
+        $"{(Mode == ChannelScaleMode.AutomaticIndependent ? "automatic independent amplitude scale" : Mode.ToString())}";
 
     /// <summary>
     /// Invariant culture keeps '.' as the decimal mark under any UI locale. At most three decimals

@@ -1,6 +1,5 @@
 using System.Linq;
 using EDFStudio.Core.Scale;
-using EDFStudio.Presentation.Waveform;
 
 namespace EDFStudio.Rendering;
 

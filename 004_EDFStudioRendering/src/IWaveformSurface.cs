@@ -1,5 +1,3 @@
-using EDFStudio.Presentation.Waveform;
-
 namespace EDFStudio.Rendering;
 
 public interface IWaveformSurface

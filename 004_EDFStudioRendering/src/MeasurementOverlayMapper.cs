@@ -32,20 +32,20 @@ public static class MeasurementOverlayMapper
                     ? MeasurementOverlays.Empty
                     : PointOverlays(overlayOwner, activeDocument, completed, ordinal: 0, null,
                         windowStart, windowEnd);
-            case MeasurementPhase.AwaitingSecondPoint:
+            case MeasurementPhase.TwoPointDraft:
                 var first = snapshot.FirstPoint;
                 return first is null
                     ? MeasurementOverlays.Empty
                     : PointOverlays(overlayOwner, activeDocument, first, ordinal: 1, "1",
                         windowStart, windowEnd);
-            case MeasurementPhase.TwoPointPreview:
+            case MeasurementPhase.TwoPointCompleted:
                 var previewFirst = snapshot.FirstPoint;
                 var second = snapshot.SecondPoint;
                 return previewFirst is null || second is null
                     ? MeasurementOverlays.Empty
                     : TwoPointOverlays(overlayOwner, activeDocument, previewFirst, second,
                         windowStart, windowEnd);
-            case MeasurementPhase.RegionDrafting:
+            case MeasurementPhase.RegionDraft:
                 // A draft with no start yet falls through to the empty result; a missing current
                 // position draws only the start boundary.
                 if (snapshot.RegionDraftStart is { } draftStart)

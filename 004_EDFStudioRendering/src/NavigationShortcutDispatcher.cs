@@ -63,7 +63,7 @@ public sealed class NavigationShortcutDispatcher
             case NavigationShortcut.JumpEnd:
                 commands.GoToEnd(state);
                 break;
-            // GoToTime and None fall here: they do not change the window through this dispatcher.
+            // FocusExactTime and None fall here: they do not change the window through this dispatcher.
             default:
                 return false;
         }

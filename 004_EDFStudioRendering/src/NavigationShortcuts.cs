@@ -17,7 +17,7 @@ public static class NavigationShortcuts
             Key.OemPlus or Key.Add => control ? NavigationShortcut.ZoomIn : NavigationShortcut.None,
             Key.OemMinus or Key.Subtract =>
                 control ? NavigationShortcut.ZoomOut : NavigationShortcut.None,
-            Key.G => control ? NavigationShortcut.GoToTime : NavigationShortcut.None,
+            Key.G => control ? NavigationShortcut.FocusExactTime : NavigationShortcut.None,
             Key.Left when modifiers == ModifierKeys.None => NavigationShortcut.PanLeft,
             Key.Right when modifiers == ModifierKeys.None => NavigationShortcut.PanRight,
             Key.PageUp when modifiers == ModifierKeys.None => NavigationShortcut.PageBack,

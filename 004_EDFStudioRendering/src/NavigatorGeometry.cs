@@ -13,11 +13,11 @@ public static class NavigatorGeometry
         // Bad track or minimum widths give a zero layout rather than throwing.
         if (!double.IsFinite(trackWidth) || trackWidth <= 0
             || !double.IsFinite(minHandleWidth) || minHandleWidth < 0)
-            return new NavigatorLayout(0, 0, HandleMinimumApplied: false);
+            return new NavigatorLayout(0, 0, IsMinHandle: false);
 
         if (!double.IsFinite(normalizedStart) || !double.IsFinite(normalizedEnd)
             || normalizedStart < 0 || normalizedEnd > 1 || normalizedEnd <= normalizedStart)
-            return new NavigatorLayout(0, 0, HandleMinimumApplied: false);
+            return new NavigatorLayout(0, 0, IsMinHandle: false);
 
         var fraction = normalizedEnd - normalizedStart;   // (0, 1]
         var unclampedWidth = fraction * trackWidth;
@@ -28,7 +28,7 @@ public static class NavigatorGeometry
         {
             var width = unclampedWidth;
             var left = Math.Clamp(Math.Clamp(normalizedStart, 0, 1) * trackWidth, 0, Math.Max(0, trackWidth - width));
-            return new NavigatorLayout(left, width, HandleMinimumApplied: false);
+            return new NavigatorLayout(left, width, IsMinHandle: false);
         }
 
         var start = Math.Clamp(normalizedStart, 0, 1);
@@ -36,15 +36,15 @@ public static class NavigatorGeometry
         // 0.02 on 400 px with minimum 24 and start 0.49 gives 0.49 / 0.98 × 376 = 188.
         var freeFraction = Math.Max(0, 1 - fraction);
         if (freeFraction <= 0)
-            return new NavigatorLayout(0, trackWidth, HandleMinimumApplied: false);
+            return new NavigatorLayout(0, trackWidth, IsMinHandle: false);
 
         var freeWidth = trackWidth - minHandleWidth;
         // A track no wider than the minimum handle is filled by the handle.
         if (freeWidth <= 0)
-            return new NavigatorLayout(0, Math.Min(minHandleWidth, trackWidth), HandleMinimumApplied: true);
+            return new NavigatorLayout(0, Math.Min(minHandleWidth, trackWidth), IsMinHandle: true);
 
         var handleLeft = Math.Clamp(start / freeFraction * freeWidth, 0, freeWidth);
-        return new NavigatorLayout(handleLeft, minHandleWidth, HandleMinimumApplied: true);
+        return new NavigatorLayout(handleLeft, minHandleWidth, IsMinHandle: true);
     }
 
     public static bool IsOverHandle(double pointerX, NavigatorLayout layout)

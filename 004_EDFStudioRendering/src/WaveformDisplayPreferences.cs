@@ -26,7 +26,7 @@ public sealed record WaveformDisplayPreferences(double LabelGutterWidth, bool Au
     /// Normalize clamps this to 2 through 9, so a saved 12 reads back as 9.
     /// </summary>
     public int NumericSignificantFigures { get; init; } = 4;
-    public SignalPalettePreference SignalPalette { get; init; } = SignalPalettePreference.Standard;
+    public SignalPalettePreference SignalPalette { get; init; } = SignalPalettePreference.Theme;
     public bool WheelControlsAmplitude { get; init; }
     public bool ExpandedToolRail { get; init; }
     public bool DifferentiateTracesByPattern { get; init; }
@@ -39,6 +39,6 @@ public sealed record WaveformDisplayPreferences(double LabelGutterWidth, bool Au
         DefaultWindowDurationSeconds = double.IsFinite(DefaultWindowDurationSeconds) ? Math.Clamp(DefaultWindowDurationSeconds, MinimumDefaultWindowSeconds, MaximumDefaultWindowSeconds) : 10d,
         DefaultTimeDisplayMode = Enum.IsDefined(DefaultTimeDisplayMode) ? DefaultTimeDisplayMode : WaveformTimeDisplayMode.Absolute,
         NumericSignificantFigures = Math.Clamp(NumericSignificantFigures, 2, 9),
-        SignalPalette = Enum.IsDefined(SignalPalette) ? SignalPalette : SignalPalettePreference.Standard
+        SignalPalette = Enum.IsDefined(SignalPalette) ? SignalPalette : SignalPalettePreference.Theme
     };
 }

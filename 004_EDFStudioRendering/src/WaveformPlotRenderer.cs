@@ -99,7 +99,7 @@ public sealed class WaveformPlotRenderer
             var traceInputs = ResolveTraceInputs(row);
             // Filled areas are added before any line in the row, so every line draws over every
             // fill.
-            foreach (var input in traceInputs.Where(item => item.Style.DisplayType == ChannelDisplayType.Area))
+            foreach (var input in traceInputs.Where(item => item.Style.DisplayType == ChannelDisplayType.FilledArea))
             {
                 AddFilledArea(plot, input.Series, input.Style, baseline);
             }
@@ -128,10 +128,24 @@ public sealed class WaveformPlotRenderer
             plot.Axes.Bottom.Label.Text = string.Empty;
             plot.Axes.Bottom.TickLabelStyle.IsVisible = false;
             ApplyPresentation(plot, _presentation);
-            // An empty row records -1 as a placeholder. A multi-trace row is mapped only by its
-            // first series' channel.
-            _rowChannelIndex.Add(row.Series.Count == 0 ? -1 : row.Series[0].ChannelIndex);
+            // An empty row records -1 as a placeholder. A multi-trace row is mapped by the channel
+            // the surface shows it as: its active member's, else its first series' channel.
+            _rowChannelIndex.Add(row.Series.Count == 0 ? -1 : RepresentativeChannel(row));
         }
+    }
+
+    private static int RepresentativeChannel(WaveformPresentationSeriesRow row)
+    {
+        if (row.Presentation.ActiveMemberId is { } member)
+        {
+            var trace = row.Presentation.Traces.FirstOrDefault(item => item.PresentationId == member);
+            if (trace is not null && row.Series.Any(item => item.ChannelIndex == trace.SourceChannelIndex))
+            {
+                return trace.SourceChannelIndex;
+            }
+        }
+
+        return row.Series[0].ChannelIndex;
     }
 
     private static (double Minimum, double Maximum) ResolvePresentationRange(
@@ -316,8 +330,8 @@ public sealed class WaveformPlotRenderer
         // returned data area is computed from it.
         var figure = plots[0].RenderManager.LastRender.FigureRect;
         return new WaveformHorizontalDataArea(
-            LeftPixel: figure.Left + leftGutter,
-            RightPixel: figure.Right - rightGutter);
+            Left: figure.Left + leftGutter,
+            Right: figure.Right - rightGutter);
     }
 
     /// <summary>
@@ -702,7 +716,7 @@ public sealed class WaveformPlotRenderer
     {
         var xs = series.XArray;
         var ys = series.YArray;
-        if (style.DisplayType == ChannelDisplayType.Impulse)
+        if (style.DisplayType == ChannelDisplayType.ImpulseStem)
         {
             (xs, ys) = CreateImpulseGeometry(series, baseline);
         }
@@ -721,7 +735,7 @@ public sealed class WaveformPlotRenderer
         scatter.MarkerSize = UsesMarker(style.DisplayType) || series.Length == 1 ? pointSize : 0;
         scatter.MarkerShape = MarkerFor(style.DisplayType);
         scatter.MarkerLineWidth = lineWidth;
-        scatter.ConnectStyle = style.DisplayType == ChannelDisplayType.Stairs
+        scatter.ConnectStyle = style.DisplayType == ChannelDisplayType.Step
             ? ConnectStyle.StepHorizontal
             : ConnectStyle.Straight;
         scatter.LegendText = legendText;
@@ -729,19 +743,19 @@ public sealed class WaveformPlotRenderer
     }
 
     private static bool UsesLine(ChannelDisplayType displayType) => displayType is
-        ChannelDisplayType.Lines or ChannelDisplayType.LinesWithPoints or
-        ChannelDisplayType.Stairs or ChannelDisplayType.Area or ChannelDisplayType.Impulse or
-        ChannelDisplayType.SampleMarkers or ChannelDisplayType.Events;
+        ChannelDisplayType.Line or ChannelDisplayType.LineWithCirclePoints or
+        ChannelDisplayType.Step or ChannelDisplayType.FilledArea or ChannelDisplayType.ImpulseStem or
+        ChannelDisplayType.LineWithCrossPoints;
 
     private static bool UsesMarker(ChannelDisplayType displayType) =>
-        displayType is ChannelDisplayType.Points or ChannelDisplayType.LinesWithPoints or
-        ChannelDisplayType.MarkerOnly or ChannelDisplayType.SampleMarkers;
+        displayType is ChannelDisplayType.CirclePoints or ChannelDisplayType.LineWithCirclePoints or
+        ChannelDisplayType.CrossPoints or ChannelDisplayType.LineWithCrossPoints;
 
     private static MarkerShape MarkerFor(ChannelDisplayType displayType) => displayType switch
     {
-        ChannelDisplayType.Points or ChannelDisplayType.LinesWithPoints => MarkerShape.FilledCircle,
-        ChannelDisplayType.MarkerOnly or ChannelDisplayType.SampleMarkers => MarkerShape.Cross,
-        ChannelDisplayType.Impulse => MarkerShape.FilledCircle,
+        ChannelDisplayType.CirclePoints or ChannelDisplayType.LineWithCirclePoints => MarkerShape.FilledCircle,
+        ChannelDisplayType.CrossPoints or ChannelDisplayType.LineWithCrossPoints => MarkerShape.Cross,
+        ChannelDisplayType.ImpulseStem => MarkerShape.FilledCircle,
         _ => MarkerShape.FilledCircle
     };
 

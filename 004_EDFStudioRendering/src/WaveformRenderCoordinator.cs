@@ -79,7 +79,7 @@ public sealed class WaveformRenderCoordinator : IDisposable
             // A request equal to the current one is dropped without starting new work.
             if (_current != null && _current.Equals(request))
             {
-                _metrics.RecordRenderRequest(RenderRequestOutcome.CoalescedDuplicate);
+                _metrics.RecordRenderRequest(RenderRequestOutcome.Coalesced);
                 return;
             }
 
@@ -118,7 +118,7 @@ public sealed class WaveformRenderCoordinator : IDisposable
         // Metrics are recorded outside the lock.
         if (hadForegroundRender)
         {
-            _metrics.RecordRenderRequest(RenderRequestOutcome.CancelledStale);
+            _metrics.RecordRenderRequest(RenderRequestOutcome.Superseded);
         }
         _metrics.RecordRenderRequest(RenderRequestOutcome.Accepted);
 
@@ -131,7 +131,7 @@ public sealed class WaveformRenderCoordinator : IDisposable
                 if (IsLatest(generation) && request.IsPresentationCurrent)
                 {
                     _sink.ApplySeries(request, reusableSeries);
-                    _metrics.RecordRenderRequest(RenderRequestOutcome.Applied);
+                    _metrics.RecordRenderRequest(RenderRequestOutcome.Completed);
                 }
             });
             return;
@@ -181,7 +181,7 @@ public sealed class WaveformRenderCoordinator : IDisposable
                 if (IsLatest(generation) && request.IsPresentationCurrent)
                 {
                     _sink.ApplySeries(request, series);
-                    _metrics.RecordRenderRequest(RenderRequestOutcome.Applied);
+                    _metrics.RecordRenderRequest(RenderRequestOutcome.Completed);
                     // Prefetch starts only after a result is actually applied, so it follows what
                     // is on screen.
                     SchedulePrefetch(request, generation, series);

@@ -118,9 +118,9 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
         Plot.PreviewKeyDown += OnPlotPreviewKeyDown;
         Plot.GotKeyboardFocus += OnPlotGotKeyboardFocus;
         Plot.LostKeyboardFocus += OnPlotLostKeyboardFocus;
-        HookRegionThumb(RegionStartThumb, EDFStudio.Core.Measurements.RegionAdjustmentPart.StartBoundary);
+        HookRegionThumb(RegionStartThumb, EDFStudio.Core.Measurements.RegionAdjustmentPart.Start);
         HookRegionThumb(RegionBodyThumb, EDFStudio.Core.Measurements.RegionAdjustmentPart.Body);
-        HookRegionThumb(RegionEndThumb, EDFStudio.Core.Measurements.RegionAdjustmentPart.EndBoundary);
+        HookRegionThumb(RegionEndThumb, EDFStudio.Core.Measurements.RegionAdjustmentPart.End);
         LabelGutterResizeThumb.DragDelta += OnLabelGutterDragDelta;
         LabelGutterResizeThumb.KeyDown += OnLabelGutterKeyDown;
         WaveformScrollViewer.SizeChanged += OnViewportSizeChanged;
@@ -419,7 +419,7 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
         _adjustmentPart = part;
         _adjustmentPixels = 0;
         // A body drag is measured from the raw start, and an end drag from the raw end.
-        _adjustmentOriginSeconds = part == EDFStudio.Core.Measurements.RegionAdjustmentPart.EndBoundary
+        _adjustmentOriginSeconds = part == EDFStudio.Core.Measurements.RegionAdjustmentPart.End
             ? span.RawEndSeconds
             : span.RawStartSeconds;
         RegionAdjustmentStarted?.Invoke(this, AdjustmentArgs(_adjustmentOriginSeconds));
@@ -478,7 +478,7 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
         {
             return;
         }
-        var origin = part == EDFStudio.Core.Measurements.RegionAdjustmentPart.EndBoundary
+        var origin = part == EDFStudio.Core.Measurements.RegionAdjustmentPart.End
             ? span.RawEndSeconds
             : span.RawStartSeconds;
         var direction = e.Key == Key.Left ? -1 : 1;
@@ -535,6 +535,7 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
         CancelRegionAdjustment();
         _measurementOverlays = MeasurementOverlays.Empty;
         _series = Array.Empty<WaveformSeries>();
+        _presentationRows = Array.Empty<WaveformPresentationSeriesRow>();
         _windowStartSeconds = 0;
         _windowEndSeconds = 0;
         _focusedChannelIndex = null;
@@ -874,7 +875,7 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
             units.SetResourceReference(TextBlock.ForegroundProperty, "Brush.TextSecondary");
             var stack = new StackPanel
             {
-                VerticalAlignment = VerticalAlignment.Center
+                VerticalAlignment = System.Windows.VerticalAlignment.Center
             };
             stack.Children.Add(name);
             stack.Children.Add(units);
@@ -1177,7 +1178,7 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
         }
         // Presses while a gesture is already running are ignored rather than restarting it.
         if (_pan.IsActive || _measure.IsActive || _click.IsActive) return;
-        if (_interactionMode is WaveformInteractionMode.MeasureHorizontal or WaveformInteractionMode.MeasureVertical)
+        if (_interactionMode is WaveformInteractionMode.MeasurePoint or WaveformInteractionMode.MeasureTwoPoint)
         {
             if (TryGetMeasurementPoint(e, out var point))
             {

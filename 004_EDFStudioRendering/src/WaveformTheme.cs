@@ -82,9 +82,9 @@ public sealed class WaveformTheme
             throw new ArgumentOutOfRangeException(nameof(preference));
         }
 
-        if (preference == SignalPalettePreference.ByTheme)
+        if (preference == SignalPalettePreference.Theme)
         {
-            // ByTheme returns the same instance, so callers may see reference equality with the
+            // Theme returns the same instance, so callers may see reference equality with the
             // original theme.
             return this;
         }
