@@ -101,7 +101,7 @@ public sealed class AvalonDockWorkbenchHost : ContentControl, IWorkbenchHost, IW
 
     public event EventHandler<WorkbenchItemId>? ToolPaneActivated;
 
-    public WorkbenchTheme CurrentTheme { get; private set; } = null!;
+    public WorkbenchTheme CurrentTheme { get; private set; }
 
     public DockingManager DockingManager => _manager;
 
