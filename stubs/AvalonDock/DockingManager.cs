@@ -320,23 +320,7 @@ public class DockingManager : Control
             AutomationProperties.SetName(item, content.Title ?? string.Empty);
             tabs.Items.Add(item);
         }
-        void ShowSelection()
-        {
-            var selected = SelectedOf(pane);
-            var wasBuilding = _building;
-            _building = true;
-            tabs.SelectedIndex = selected is null ? -1 : pane.Children.IndexOf(selected);
-            _building = wasBuilding;
-        }
-        ShowSelection();
-        _selectionViews[pane] = ShowSelection;
-        tabs.SelectionChanged += (_, e) =>
-        {
-            if (!_building && ReferenceEquals(e.OriginalSource, tabs) && tabs.SelectedItem is TabItem { Tag: LayoutContent content })
-            {
-                content.IsActive = true;
-            }
-        };
+        BindSelection(pane, tabs);
         return tabs;
     }
 
@@ -405,24 +389,7 @@ public class DockingManager : Control
             };
             tabs.Items.Add(new TabItem { Header = tabHeader, Content = Host(anchorable), ToolTip = anchorable.ToolTip, Tag = anchorable });
         }
-        void ShowSelection()
-        {
-            var current = SelectedOf(pane);
-            title.Text = current?.Title;
-            var wasBuilding = _building;
-            _building = true;
-            tabs.SelectedIndex = current is null ? -1 : pane.Children.IndexOf(current);
-            _building = wasBuilding;
-        }
-        ShowSelection();
-        _selectionViews[pane] = ShowSelection;
-        tabs.SelectionChanged += (_, e) =>
-        {
-            if (!_building && ReferenceEquals(e.OriginalSource, tabs) && tabs.SelectedItem is TabItem { Tag: LayoutContent content })
-            {
-                content.IsActive = true;
-            }
-        };
+        BindSelection(pane, tabs, title);
         frame.Children.Add(tabs);
         return frame;
     }
@@ -503,6 +470,35 @@ public class DockingManager : Control
         menu.PlacementTarget = target;
         menu.Placement = placement;
         menu.IsOpen = true;
+    }
+
+    /// <summary>
+    /// Keeps a pane's tabs and its selected content in step both ways; the title, when given,
+    /// shows the selected content's title.
+    /// </summary>
+    private void BindSelection(LayoutElement pane, TabControl tabs, TextBlock? title = null)
+    {
+        void ShowSelection()
+        {
+            var current = SelectedOf(pane);
+            if (title is not null)
+            {
+                title.Text = current?.Title;
+            }
+            var wasBuilding = _building;
+            _building = true;
+            tabs.SelectedIndex = current is null ? -1 : pane.ChildElements.ToList().IndexOf(current);
+            _building = wasBuilding;
+        }
+        ShowSelection();
+        _selectionViews[pane] = ShowSelection;
+        tabs.SelectionChanged += (_, e) =>
+        {
+            if (!_building && ReferenceEquals(e.OriginalSource, tabs) && tabs.SelectedItem is TabItem { Tag: LayoutContent content })
+            {
+                content.IsActive = true;
+            }
+        };
     }
 
     private static LayoutContent? SelectedOf(LayoutElement pane)
