@@ -62,7 +62,7 @@ public partial class UpdateDownloadDialog : Window
             DownloadProgress.IsIndeterminate = false;
             // Retry is offered only for download or verification failures; other outcomes just
             // offer Close.
-            RetryButton.Visibility = result.Status is UpdateDownloadStatus.Failed or UpdateDownloadStatus.VerificationFailed
+            RetryButton.Visibility = result.Status is UpdateDownloadStatus.TemporaryFailure or UpdateDownloadStatus.SecurityRejected
                 ? Visibility.Visible : Visibility.Collapsed;
             CancelButton.Content = "_Close";
         }

@@ -94,7 +94,7 @@ public sealed class UpdateDiscoveryService : IUpdateDiscoveryService, System.IDi
         {
             result = ex.Failure == UpdateTransportFailure.Security
                 ? Result(request, operationId, UpdateCheckStatus.SecurityRejected, "The update location was rejected for security reasons.", "transport-security")
-                : Result(request, operationId, ex.Failure == UpdateTransportFailure.TooLarge ? UpdateCheckStatus.IncompatibleFeed : UpdateCheckStatus.TemporaryFailure, ex.Failure == UpdateTransportFailure.TooLarge ? "The update information is not in a supported format." : "Updates cannot be checked right now. Try again later.", ex.Failure == UpdateTransportFailure.TooLarge ? "feed-too-large" : "network-temporary");
+                : Result(request, operationId, ex.Failure == UpdateTransportFailure.TooLarge ? UpdateCheckStatus.UnsupportedFeed : UpdateCheckStatus.TemporaryFailure, ex.Failure == UpdateTransportFailure.TooLarge ? "The update information is not in a supported format." : "Updates cannot be checked right now. Try again later.", ex.Failure == UpdateTransportFailure.TooLarge ? "feed-too-large" : "network-temporary");
         }
         catch (UpdateFeedFormatException ex)
         {
@@ -102,7 +102,7 @@ public sealed class UpdateDiscoveryService : IUpdateDiscoveryService, System.IDi
             // application, so they are reported as security rejections rather than format
             // problems.
             var trust = ex.Category is "trust-mismatch" or "wrong-channel" or "untrusted-download" or "wrong-artifact";
-            result = Result(request, operationId, trust ? UpdateCheckStatus.SecurityRejected : UpdateCheckStatus.IncompatibleFeed, trust ? "The update information did not match this application." : "The update information is not in a supported format.", trust ? "feed-trust-mismatch" : "feed-format-unsupported");
+            result = Result(request, operationId, trust ? UpdateCheckStatus.SecurityRejected : UpdateCheckStatus.UnsupportedFeed, trust ? "The update information did not match this application." : "The update information is not in a supported format.", trust ? "feed-trust-mismatch" : "feed-format-unsupported");
         }
         catch (System.Exception)
         {
