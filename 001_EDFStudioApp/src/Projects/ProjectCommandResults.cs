@@ -1,4 +1,4 @@
-using EDFStudio.Core.Recording;
+using EDFStudio.Core.Workspace;
 
 namespace EDFStudio.App.Projects;
 

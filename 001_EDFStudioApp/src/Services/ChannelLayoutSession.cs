@@ -33,12 +33,14 @@ public sealed class ChannelLayoutSession
         _layouts[key] = new(
             key,
             snapshot.Items.Select(node => CaptureNode(node, snapshot, channelKeys)).ToArray());
-        // Eviction removes the smallest key in ordinal order, not the oldest entry; keys are
-        // hashes, so which recording is dropped is effectively arbitrary.
+        // Eviction removes the smallest key in ordinal order other than the layout just saved, not
+        // the oldest entry; keys are hashes, so which other recording is dropped is effectively
+        // arbitrary.
         while (_layouts.Count > MaximumSavedRecordings)
             _layouts.Remove(
                 _layouts.Keys
-                    .OrderBy(key => key, StringComparer.Ordinal)
+                    .Where(candidate => !StringComparer.Ordinal.Equals(candidate, key))
+                    .OrderBy(candidate => candidate, StringComparer.Ordinal)
                     .First());
         _store.Write(_layouts);
     }

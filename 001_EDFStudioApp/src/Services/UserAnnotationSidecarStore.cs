@@ -34,15 +34,16 @@ public sealed class UserAnnotationSidecarStore : IUserAnnotationSidecarStore
     /// <inheritdoc />
     public UserAnnotationLoadResult Load(string recordingPath, string sidecarPath)
     {
+        string? revision = null;
         try
         {
             if (!File.Exists(sidecarPath)) return new(UserAnnotationLoadKind.Missing, [], null, "No saved user annotations.");
             var bytes = File.ReadAllBytes(sidecarPath);
             // The revision is taken from the raw bytes before parsing. Unsupported, mismatched and
             // invalid-entry results therefore still carry a token that a later Save can present.
-            var revision = Hash(bytes);
+            revision = Hash(bytes);
             var document = JsonSerializer.Deserialize<SidecarDocument>(bytes, JsonOptions);
-            if (document is null) return Invalid("The annotation sidecar is empty or invalid.");
+            if (document is null) return Invalid("The annotation sidecar is empty or invalid.", revision);
             if (document.SchemaVersion != CurrentSchemaVersion) return new(UserAnnotationLoadKind.Unsupported, [], revision, "This annotation sidecar uses an unsupported version.");
             var identity = CreateRecordingIdentity(recordingPath);
             // Both the fingerprint and the length must match, compared ordinally because they are
@@ -60,7 +61,7 @@ public sealed class UserAnnotationSidecarStore : IUserAnnotationSidecarStore
             }
             return new(UserAnnotationLoadKind.Loaded, annotations, revision, "User annotations restored.");
         }
-        catch (JsonException) { return Invalid("The annotation sidecar is not valid JSON."); }
+        catch (JsonException) { return Invalid("The annotation sidecar is not valid JSON.", revision); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or CryptographicException) { return new(UserAnnotationLoadKind.Failed, [], null, "User annotations could not be restored. The recording is still available."); }
     }
 

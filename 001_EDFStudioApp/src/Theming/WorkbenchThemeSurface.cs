@@ -33,7 +33,7 @@ public sealed class WorkbenchThemeSurface : IWorkbenchThemeSurface
         // The default lookup casts the application resource directly and throws if the key is
         // missing or not a Color.
         _colorLookup = colorLookup ?? (key => (Color)Application.Current.Resources[key]);
-        _signalPalette = signalPalette ?? (() => SignalPalettePreference.SeriesMemberDistinctHue);
+        _signalPalette = signalPalette ?? (() => SignalPalettePreference.Theme);
     }
 
     /// <summary>

@@ -123,9 +123,9 @@ public sealed class AmplitudeDeltaState
     public static AmplitudeDeltaState FromPhase(MeasurementSessionSnapshot snapshot)
     {
         ArgumentNullException.ThrowIfNull(snapshot);
-        // Any phase other than Resolved maps to Empty; Resolved without a numeric result is shown
-        // as Waiting with no channel label.
-        if (snapshot.Phase != MeasurementPhase.Resolved)
+        // Any phase other than a pending two-point draft maps to Empty; the draft, which has no
+        // numeric result yet, is shown as Waiting with no channel label.
+        if (snapshot.Phase != MeasurementPhase.TwoPointDraft)
         {
             return Empty;
         }

@@ -83,7 +83,7 @@ public sealed class AmplitudeScaleDialogWorkflow
         out string? error)
     {
         range = default;
-        automatic = preset is AmplitudeScalePreset.Reset or AmplitudeScalePreset.DefaultAutomatic;
+        automatic = preset is AmplitudeScalePreset.FitVisibleData or AmplitudeScalePreset.DefaultAutomatic;
         error = null;
         if (!target.IsValid)
         {

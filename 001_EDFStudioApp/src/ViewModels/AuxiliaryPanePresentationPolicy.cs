@@ -70,7 +70,7 @@ public static class AuxiliaryPanePresentationPolicy
         // measurement's error until it settles.
         var waiting = state.Instant.Kind == InstantValueKind.Loading
             || state.TimeDelta.Kind == TimeDeltaKind.Waiting
-            || state.AmplitudeDelta.Kind is AmplitudeDeltaKind.Waiting or AmplitudeDeltaKind.InProgress
+            || state.AmplitudeDelta.Kind is AmplitudeDeltaKind.Waiting or AmplitudeDeltaKind.Loading
             || state.RegionStatistics.Kind == RegionStatisticsKind.Loading;
 
         if (waiting)

@@ -103,7 +103,7 @@ public static class ChannelPresentationTreeProjection
             var collapsed = isCollapsed(group.Id);
             rows.Add(new ChannelTreeRow(
                 group.Id,
-                ChannelTreeRowKind.ExplicitGroup,
+                ChannelTreeRowKind.Group,
                 null,
                 group.DisplayName,
                 byIndex[childRows[0].SourceChannelIndex].PhysicalDimension,

@@ -47,7 +47,7 @@ public sealed class ChannelScaleEditor
     /// no manual range, so bindings never see unset enum values.
     /// </summary>
     internal static ChannelScaleEditor Disabled(string reason) => new(
-        false, reason, string.Empty, string.Empty, AmplitudeScaleCoupling.LinkedVisibleChannels, AmplitudeScaleMode.Automatic, null, false);
+        false, reason, string.Empty, string.Empty, AmplitudeScaleCoupling.SharedByPhysicalDimension, AmplitudeScaleMode.Automatic, null, false);
 
     /// <summary>
     /// DisabledReason is always null here; a null manual range is passed through unchanged.

@@ -95,7 +95,7 @@ public sealed class ChannelTableController
     /// <returns><c>true</c> when the request was accepted.</returns>
     public bool SetVisible(int session, int index, bool visible)
     {
-        if (!IsCurrent(session))
+        if (!IsCurrent(session) || index < 0 || index >= _document!.Channels.Count)
         {
             return false;
         }
@@ -526,7 +526,7 @@ public sealed class ChannelTableController
             EDFStudio.Core.Scale.ChannelScaleSetting setting = PresentationScale.GetScaleSetting(row.Id);
             // The editor targets the whole unit group only when coupling is shared and the channel
             // has a unit group key.
-            bool sharedTarget = legacy == EDFStudio.Core.Scale.AmplitudeScaleCoupling.SharedByUnit
+            bool sharedTarget = legacy == EDFStudio.Core.Scale.AmplitudeScaleCoupling.SharedByPhysicalDimension
                                 && LegacyScale.UnitGroupKey(index) is not null;
             return ChannelScaleEditor.Enabled(
                 sharedTarget ? $"All {(string.IsNullOrWhiteSpace(unit) ? "?" : unit.Trim())} channels" : Short(_document.Channels[index].Label),
@@ -539,8 +539,8 @@ public sealed class ChannelTableController
             row is ChannelPresentationGroup group ? $"{Short(group.DisplayName)} ({group.Children.Count} channels)" : Short(_document.Channels[index].Label),
             unit,
             row is ChannelPresentationGroup
-                ? EDFStudio.Core.Scale.AmplitudeScaleCoupling.SharedByUnit
-                : EDFStudio.Core.Scale.AmplitudeScaleCoupling.Individual,
+                ? EDFStudio.Core.Scale.AmplitudeScaleCoupling.SharedByPhysicalDimension
+                : EDFStudio.Core.Scale.AmplitudeScaleCoupling.Independent,
             presentation.Mode,
             presentation.ManualRange,
             row is ChannelPresentationGroup);
@@ -567,8 +567,8 @@ public sealed class ChannelTableController
             // These rows cannot change coupling. Asking for the value they already have succeeds
             // without a change, and any other value fails.
             EDFStudio.Core.Scale.AmplitudeScaleCoupling expected = row is ChannelPresentationGroup
-                ? EDFStudio.Core.Scale.AmplitudeScaleCoupling.SharedByUnit
-                : EDFStudio.Core.Scale.AmplitudeScaleCoupling.Individual;
+                ? EDFStudio.Core.Scale.AmplitudeScaleCoupling.SharedByPhysicalDimension
+                : EDFStudio.Core.Scale.AmplitudeScaleCoupling.Independent;
             return coupling == expected
                 ? EDFStudio.Core.Scale.ScaleUpdateResult.Ok(false)
                 : EDFStudio.Core.Scale.ScaleUpdateResult.Fail("Scale coupling is determined by the selected presentation row.");
@@ -581,7 +581,7 @@ public sealed class ChannelTableController
             // coupling that means any visible channel in the same unit group, otherwise only the
             // active channel itself.
             bool consumes = _document!.State.Channels.VisibleChannels.Any(
-                visible => coupling == EDFStudio.Core.Scale.AmplitudeScaleCoupling.SharedByUnit
+                visible => coupling == EDFStudio.Core.Scale.AmplitudeScaleCoupling.SharedByPhysicalDimension
                     ? LegacyScale.UnitGroupKey(visible) == LegacyScale.UnitGroupKey(index)
                     : visible == index);
             if (consumes)
@@ -631,7 +631,7 @@ public sealed class ChannelTableController
         // Visibility uses the same rule as coupling edits for canonical rows. For presentation
         // rows, an unknown (null) visibility counts as visible.
         bool rowVisible = IsLegacyScaleTarget(row)
-            ? (LegacyScale.Coupling == EDFStudio.Core.Scale.AmplitudeScaleCoupling.SharedByUnit
+            ? (LegacyScale.Coupling == EDFStudio.Core.Scale.AmplitudeScaleCoupling.SharedByPhysicalDimension
                ? _document.State.Channels.VisibleChannels.Any(visible =>
                    LegacyScale.UnitGroupKey(visible) == LegacyScale.UnitGroupKey(index))
                : _document.State.Channels.IsVisible(index))

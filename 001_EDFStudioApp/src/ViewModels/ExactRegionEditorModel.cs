@@ -29,8 +29,8 @@ public static class ExactRegionEditorModel
             SampleRange range = clock.ToSampleRange(
                     context.Region.Start.Seconds,
                     context.Region.End.Seconds,
-                    SampleRounding.RoundDown,
-                    SampleRounding.RoundDown)
+                    SampleRounding.Floor,
+                    SampleRounding.Floor)
                 .ClampTo(axis.TotalSamples);
             start = range.StartSample.ToString(CultureInfo.InvariantCulture);
             end = range.EndSample.ToString(CultureInfo.InvariantCulture);
@@ -168,7 +168,7 @@ public static class ExactRegionEditorModel
                 // The sample range itself is discarded; only whether the conversion throws is
                 // checked.
                 _ = SampleClock.FromSampleRate(axis.SampleRate)
-                    .ToSampleRange(start, end, SampleRounding.RoundDown, SampleRounding.RoundDown)
+                    .ToSampleRange(start, end, SampleRounding.Floor, SampleRounding.Floor)
                     .ClampTo(axis.TotalSamples);
             }
             catch (ArgumentException)

@@ -218,11 +218,11 @@ public sealed class FrequencyAnalysisState
                 "No channel was analyzed for the selected region.");
         }
 
-        // Any status other than Ok or Error, including values added later, is shown as
+        // Any status other than Resolved or Error, including values added later, is shown as
         // unavailable.
         var kind = channel.Status switch
         {
-            ChannelSpectrumStatus.Ok => FrequencyAnalysisKind.Resolved,
+            ChannelSpectrumStatus.Resolved => FrequencyAnalysisKind.Resolved,
             ChannelSpectrumStatus.Error => FrequencyAnalysisKind.Error,
             _ => FrequencyAnalysisKind.Unavailable
         };

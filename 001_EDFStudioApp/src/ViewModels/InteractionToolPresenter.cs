@@ -25,7 +25,7 @@ public static class InteractionToolPresenter
                 tool,
                 "Point measurement",
                 "Read time and amplitude at one point.",
-                phase == MeasurementPhase.HasCompletedPoint
+                phase == MeasurementPhase.PointCompleted
                     ? "Click a channel to replace the current point."
                     : "Click a channel to place a point.",
                 "Ctrl+2",
@@ -36,9 +36,9 @@ public static class InteractionToolPresenter
                 "Measure time and amplitude differences on one channel.",
                 phase switch
                 {
-                    MeasurementPhase.HasPendingFirstPoint =>
+                    MeasurementPhase.TwoPointDraft =>
                         "First point placed; click the second point on the same channel, or press Esc to cancel.",
-                    MeasurementPhase.HasCompletedTwoPoint =>
+                    MeasurementPhase.TwoPointCompleted =>
                         "Click a channel to begin a new two-point measurement.",
                     _ => "Click the first point, then the second point on the same channel."
                 },
@@ -48,7 +48,7 @@ public static class InteractionToolPresenter
                 tool,
                 "Region measurement",
                 "Measure statistics and frequency content for a time range.",
-                phase == MeasurementPhase.RegionInProgress
+                phase == MeasurementPhase.RegionDraft
                     ? "Finish the drag to complete the region, or press Esc to cancel."
                     : "Drag across the waveform to select a time range.",
                 "Ctrl+4",

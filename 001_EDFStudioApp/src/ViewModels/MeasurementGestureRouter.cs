@@ -27,9 +27,9 @@ public sealed class MeasurementGestureRouter
 
     public static WaveformInteractionMode ToInteractionMode(MeasurementTool tool) => tool switch
     {
-        MeasurementTool.Point => WaveformInteractionMode.Point,
-        MeasurementTool.TwoPoint => WaveformInteractionMode.TwoPoint,
-        MeasurementTool.Region => WaveformInteractionMode.Region,
+        MeasurementTool.Point => WaveformInteractionMode.MeasurePoint,
+        MeasurementTool.TwoPoint => WaveformInteractionMode.MeasureTwoPoint,
+        MeasurementTool.Region => WaveformInteractionMode.MeasureRegion,
         _ => WaveformInteractionMode.Navigate
     };
 
@@ -87,7 +87,7 @@ public sealed class MeasurementGestureRouter
     {
         // A pending first point makes this click the second one; in any other phase the click
         // starts a new pair.
-        if (session.Phase == MeasurementPhase.HasPendingFirstPoint)
+        if (session.Phase == MeasurementPhase.TwoPointDraft)
         {
             var complete = session.CompleteTwoPoint(point);
             return complete.Success

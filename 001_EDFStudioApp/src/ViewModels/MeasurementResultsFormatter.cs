@@ -23,7 +23,7 @@ public static class MeasurementResultsFormatter
     /// </summary>
     private const string InstantSection = "Instant value";
     private const string TwoPointSection = "Two-point measurement";
-    private const string RegionSection = "Region statistics";
+    internal const string RegionSection = "Region statistics";
 
     /// <summary>Builds the three structured panel sections in a fixed order.</summary>
     public static IReadOnlyList<MeasurementResultsSection> BuildSections(
@@ -55,7 +55,7 @@ public static class MeasurementResultsFormatter
                             "Channel", Channel(s.ChannelIndex, s.ChannelLabel), null),
                         QuantityRow("Sample time", s.ResolvedTimeSeconds, "s"),
                         new MeasurementResultRow(
-                            "Sample index", "#" + s.SampleIndex.ToString(Inv), null, IsNumeric: true),
+                            "Sample index", "#" + s.SampleIndex.ToString(Inv), null, isNumeric: true),
                         QuantityRow("Value", s.Value, s.Unit),
                     },
                     "Nearest recorded sample.");
@@ -84,7 +84,7 @@ public static class MeasurementResultsFormatter
         }
         // Reaching past this check means the time delta is resolved or the amplitude side has some
         // state, so at least one row is normally added below.
-        if (t.Kind != TimeDeltaKind.Resolved && a.Kind == AmplitudeDeltaKind.None)
+        if (t.Kind != TimeDeltaKind.Resolved && a.Kind == AmplitudeDeltaKind.Empty)
         {
             return NoteSection(TwoPointSection, "No two-point measurement.");
         }
@@ -112,7 +112,7 @@ public static class MeasurementResultsFormatter
                 "Time delta", "unavailable — " + Clean(t.Message), null));
         }
 
-        // AmplitudeDeltaKind.None adds nothing here, leaving only the time rows; Waiting never
+        // AmplitudeDeltaKind.Empty adds nothing here, leaving only the time rows; Waiting never
         // reaches this switch because it returned above.
         switch (a.Kind)
         {
@@ -165,13 +165,13 @@ public static class MeasurementResultsFormatter
                 $"(duration {DisplayNum(r.RegionDurationSeconds)} s)",
             $"{FullNum(r.RegionStartSeconds)} s to {FullNum(r.RegionEndSeconds)} s " +
                 $"(duration {FullNum(r.RegionDurationSeconds)} s)",
-            IsNumeric: true));
+            isNumeric: true));
 
         // A resolved region with no channels still yields a section holding only the region row.
         foreach (ChannelStatisticsView view in r.Channels)
         {
             string label = Channel(view.ChannelIndex, view.Label);
-            if (view.Status == ChannelStatisticsStatus.Available)
+            if (view.Status == ChannelStatisticsStatus.Resolved)
             {
                 rows.Add(new MeasurementResultRow(
                     label,
@@ -185,7 +185,7 @@ public static class MeasurementResultsFormatter
                     $"mean={FullNum(view.Mean)} rms={FullNum(view.Rms)} p2p={FullNum(view.PeakToPeak)} " +
                     $"sd={FullNum(view.StandardDeviation)}{UnitSuffix(view.Unit)} " +
                     $"(excluded {view.ExcludedNonFinite.ToString(Inv)})",
-                    IsNumeric: true));
+                    isNumeric: true));
             }
             else
             {
@@ -316,7 +316,7 @@ public static class MeasurementResultsFormatter
             foreach (ChannelStatisticsView view in r.Channels)
             {
                 string channel = Channel(view.ChannelIndex, view.Label);
-                if (view.Status == ChannelStatisticsStatus.Available)
+                if (view.Status == ChannelStatisticsStatus.Resolved)
                 {
                     AppendTsv(sb, doc, RegionSection, channel, "Count",
                         view.Count.ToString(Inv), "samples", "");
@@ -392,7 +392,7 @@ public static class MeasurementResultsFormatter
     {
         string unitSuffix = UnitSuffix(unit);
         return new MeasurementResultRow(
-            label, DisplayNum(value) + unitSuffix, FullNum(value) + unitSuffix, IsNumeric: true);
+            label, DisplayNum(value) + unitSuffix, FullNum(value) + unitSuffix, isNumeric: true);
     }
 
     private static MeasurementResultRow SignedQuantityRow(string label, double value, string unit)
@@ -402,7 +402,7 @@ public static class MeasurementResultsFormatter
             label,
             DisplaySigned(value) + unitSuffix,
             FullSigned(value) + unitSuffix,
-            IsNumeric: true);
+            isNumeric: true);
     }
 
     /// <summary>Readable panel precision (full precision lives in CopyValue).</summary>

@@ -20,16 +20,16 @@ public static class RecordingTimeAxisFactory
         ArgumentNullException.ThrowIfNull(document);
 
         // Wall-clock mode falls back to elapsed time when the start fields cannot be parsed.
-        if (mode == WaveformTimeDisplayMode.WallClock)
+        if (mode == WaveformTimeDisplayMode.Absolute)
         {
             return TryParseRecordingStart(document.Recording.StartDate, document.Recording.StartTime, out var start)
-                ? new WaveformTimeAxisContext(mode, WallStart: start)
+                ? new WaveformTimeAxisContext(mode, RecordingStart: start)
                 : WaveformTimeAxisContext.Elapsed;
         }
 
         // Sample mode needs an in-range, non-annotation active channel with a positive, finite
         // rate. Otherwise the axis falls back to elapsed time.
-        if (mode == WaveformTimeDisplayMode.AbsoluteSamples
+        if (mode == WaveformTimeDisplayMode.ActiveChannelSamples
             && document.State.Channels.ActiveChannelIndex is { } activeIndex
             && activeIndex >= 0
             && activeIndex < document.Channels.Count
@@ -39,12 +39,12 @@ public static class RecordingTimeAxisFactory
         {
             return new WaveformTimeAxisContext(
                 mode,
-                ActiveChannelIndex: activeIndex,
-                ActiveChannelLabel: document.Channels[activeIndex].Label,
-                ActiveChannelSampleRate: rate);
+                ChannelIndex: activeIndex,
+                ChannelLabel: document.Channels[activeIndex].Label,
+                SampleRate: rate);
         }
 
-        return mode == WaveformTimeDisplayMode.AbsoluteSamples
+        return mode == WaveformTimeDisplayMode.ActiveChannelSamples
             ? WaveformTimeAxisContext.Elapsed
             : WaveformTimeAxisContext.Elapsed;
     }
@@ -57,9 +57,9 @@ public static class RecordingTimeAxisFactory
     {
         return mode switch
         {
-            WaveformTimeDisplayMode.WallClock =>
+            WaveformTimeDisplayMode.Absolute =>
                 TryParseRecordingStart(document.Recording.StartDate, document.Recording.StartTime, out _),
-            WaveformTimeDisplayMode.AbsoluteSamples =>
+            WaveformTimeDisplayMode.ActiveChannelSamples =>
                 document.State.Channels.ActiveChannelIndex is { } index
                 && index >= 0
                 && index < document.Channels.Count

@@ -67,7 +67,7 @@ public sealed class TimeDeltaState
 
         return snapshot.Phase switch
         {
-            MeasurementPhase.TimeDeltaWaiting => new TimeDeltaState(
+            MeasurementPhase.TwoPointDraft => new TimeDeltaState(
                 TimeDeltaKind.Waiting,
                 double.NaN,
                 double.NaN,
@@ -76,7 +76,7 @@ public sealed class TimeDeltaState
                 double.NaN,
                 snapshot.Revision,
                 null),
-            MeasurementPhase.TimeDeltaComplete => TimeDeltaCompleteState(owner, recordingDurationSeconds, snapshot),
+            MeasurementPhase.TwoPointCompleted => TimeDeltaCompleteState(owner, recordingDurationSeconds, snapshot),
             _ => Empty
         };
     }

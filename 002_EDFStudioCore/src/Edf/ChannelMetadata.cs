@@ -16,6 +16,9 @@ public class ChannelMetadata
     public double SampleRate { get; set; }
     public long TotalSamples { get; set; }
 
+    /// <summary>How samples are stored in the file, e.g. "Int16", when known.</summary>
+    public string? RawSampleFormat { get; set; }
+
     /// <summary>
     /// Example: physical -500 to 500 over digital -32768 to 32767 gives a scale of 1000 / 65535;
     /// equal digital limits make the divisor 0.

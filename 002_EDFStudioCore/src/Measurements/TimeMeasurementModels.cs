@@ -34,7 +34,9 @@ public enum TimeDeltaDirection
 	/// <summary>
 	/// Equal is its own direction, so a zero delta is neither Forward nor Reverse.
 	/// </summary>
-	Equal
+	Equal,
+	/// <summary>No delta exists yet, or it could not be resolved.</summary>
+	NotApplicable
 }
 
 public enum RegionAdjustmentPart

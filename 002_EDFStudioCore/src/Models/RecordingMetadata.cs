@@ -19,4 +19,10 @@ public class RecordingMetadata
     public double TotalDurationSeconds => RecordCount * RecordDurationSeconds;
 
     public required int SignalCount { get; init; }
+
+    /// <summary>Path of the recording's file, when known.</summary>
+    public string? FilePath { get; init; }
+
+    /// <summary>Number of samples the recording holds, when known.</summary>
+    public long TotalSamples { get; init; }
 }

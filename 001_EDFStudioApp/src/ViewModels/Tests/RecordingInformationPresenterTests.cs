@@ -5,8 +5,8 @@ using static System.FormattableString;
 namespace EDFStudio.App.ViewModels.Tests;
 
 /// <summary>
-/// Checks that the flat row list carries the channel rows first, with bare ids, and the recording
-/// rows prefixed with "recording:".
+/// Checks that the flat row list carries the channel rows first, prefixed with "channel:", and the
+/// recording rows prefixed with "recording:".
 /// </summary>
 public sealed class RecordingInformationPresenterTests
 {
@@ -18,10 +18,9 @@ public sealed class RecordingInformationPresenterTests
         // "recording:channels" row shows 3 even though the recording itself holds no channel list.
         var rows = RecordingInformationPresenter.Build(recording, channelCount: 3, BuildChannelInspection());
 
-        // The channel row shows the inspection's label as given ("EEG Fz"), not the raw channel
-        // label "Fz" set in the helper.
-        Assert.Contains(rows, r => r.Id == "channel" && r.IsAvailable && r.DisplayValue == "EEG Fz");
-        Assert.Contains(rows, r => r.Id == "voltage" && r.DisplayValue == "uV");
+        // The channel row shows the inspection's label as given ("Fz").
+        Assert.Contains(rows, r => r.Id == "channel" && r.IsAvailable && r.DisplayValue == "Fz");
+        Assert.Contains(rows, r => r.Id == "channel:unit" && r.DisplayValue == "uV");
         Assert.Contains(rows, r => r.Id == "recording:patient" && r.DisplayValue == "P1");
         Assert.Contains(rows, r => r.Id == "recording:channels" && r.DisplayValue == "3");
     }
@@ -60,7 +59,8 @@ public sealed class RecordingInformationPresenterTests
             PhysicalMaximum = 3200.0,
             DigitalMinimum = -32768,
             DigitalMaximum = 32767,
-            PreFiltering = "HP:0.1Hz",
+            Prefiltering = "HP:0.1Hz",
+            SamplesPerRecord = 256,
             SampleRate = 256,
             RawSampleFormat = "Int16"
         };
@@ -82,9 +82,9 @@ public sealed class RecordingInformationPresenterTests
             RecordingId = "R1",
             StartDate = "01.01.26",
             StartTime = "12.00.00",
-            TotalDurationSeconds = 60.0,
             RecordDurationSeconds = 1.0,
             RecordCount = 60,
+            SignalCount = 1,
             TotalSamples = 15360
         };
     }
