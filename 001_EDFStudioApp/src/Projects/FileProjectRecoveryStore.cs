@@ -1,4 +1,5 @@
 using System.Text.Json;
+using EDFStudio.App.Services;
 
 namespace EDFStudio.App.Projects;
 
@@ -19,11 +20,7 @@ public sealed class FileProjectRecoveryStore
         _path = path ?? DefaultPath();
     }
 
-    public static string DefaultPath() =>
-        Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "EDFWorkbench",
-            "project-recovery.json");
+    public static string DefaultPath() => PreferenceFile.DefaultPath("project-recovery.json");
 
     /// <summary>Replaces the recovery copy; written beside the target and moved over it.</summary>
     public void Write(ProjectRecoverySnapshot snapshot)
@@ -34,20 +31,7 @@ public sealed class FileProjectRecoveryStore
             snapshot.ProjectId,
             snapshot.BaseRevisionToken,
             JsonSerializer.SerializeToElement(snapshot.Project, FileProjectStore.JsonOptions));
-        var directory = Path.GetDirectoryName(_path);
-        if (!string.IsNullOrEmpty(directory))
-            Directory.CreateDirectory(directory);
-        var tempPath = _path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            File.WriteAllBytes(tempPath, JsonSerializer.SerializeToUtf8Bytes(document, FileProjectStore.JsonOptions));
-            File.Move(tempPath, _path, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(tempPath))
-                File.Delete(tempPath);
-        }
+        PreferenceFile.WriteAtomically(_path, JsonSerializer.Serialize(document, FileProjectStore.JsonOptions));
     }
 
     /// <summary>The recovery copy, or null when there is none or it cannot be read.</summary>

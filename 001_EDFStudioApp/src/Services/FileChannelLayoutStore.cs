@@ -21,11 +21,7 @@ public sealed class FileChannelLayoutStore : IChannelLayoutStore
         _path = path ?? DefaultPath();
     }
 
-    public static string DefaultPath() =>
-        Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "EDFWorkbench",
-            "channel-layouts.json");
+    public static string DefaultPath() => PreferenceFile.DefaultPath("channel-layouts.json");
 
     public IReadOnlyDictionary<string, ChannelLayoutRecord> Read()
     {
@@ -50,26 +46,13 @@ public sealed class FileChannelLayoutStore : IChannelLayoutStore
     public void Write(IReadOnlyDictionary<string, ChannelLayoutRecord> layouts)
     {
         ArgumentNullException.ThrowIfNull(layouts);
-        string? tempPath = null;
         try
         {
-            var directory = Path.GetDirectoryName(_path);
-            if (!string.IsNullOrEmpty(directory))
-                Directory.CreateDirectory(directory);
-            // Written beside the target and moved over it, so the file holds either the old or the
-            // new layouts, never a partial file.
-            tempPath = _path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            File.WriteAllBytes(tempPath, JsonSerializer.SerializeToUtf8Bytes(new Document(Version, layouts.ToDictionary()), JsonOptions));
-            File.Move(tempPath, _path, overwrite: true);
+            PreferenceFile.WriteAtomically(_path, JsonSerializer.Serialize(new Document(Version, layouts.ToDictionary()), JsonOptions));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             // Layout persistence is best-effort: the live layout is unaffected.
-        }
-        finally
-        {
-            if (tempPath is not null && File.Exists(tempPath))
-                File.Delete(tempPath);
         }
     }
 

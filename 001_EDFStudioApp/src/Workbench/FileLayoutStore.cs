@@ -1,3 +1,5 @@
+using EDFStudio.App.Services;
+
 namespace EDFStudio.App.Workbench;
 
 /// <summary>
@@ -17,33 +19,14 @@ public sealed class FileLayoutStore : ILayoutStore
         _path = path ?? DefaultPath();
     }
 
-    public static string DefaultPath() =>
-        Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "EDFWorkbench",
-            "workbench-layout.json");
+    public static string DefaultPath() => PreferenceFile.DefaultPath("workbench-layout.json");
 
     public string? Read() => File.Exists(_path) ? File.ReadAllText(_path) : null;
 
     public void Write(string envelope)
     {
         ArgumentNullException.ThrowIfNull(envelope);
-        var directory = Path.GetDirectoryName(_path);
-        if (!string.IsNullOrEmpty(directory))
-            Directory.CreateDirectory(directory);
-        // Written beside the target and moved over it, so the file holds either the old or the
-        // new envelope, never a partial one.
-        var tempPath = _path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            File.WriteAllText(tempPath, envelope);
-            File.Move(tempPath, _path, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(tempPath))
-                File.Delete(tempPath);
-        }
+        PreferenceFile.WriteAtomically(_path, envelope);
     }
 
     public void Delete()
