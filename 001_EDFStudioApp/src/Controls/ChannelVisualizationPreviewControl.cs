@@ -78,24 +78,24 @@ public sealed class ChannelVisualizationPreviewControl : FrameworkElement
             case ChannelDisplayType.Step:
                 DrawStep(drawingContext, points, pen);
                 break;
-            case ChannelDisplayType.Marker:
+            case ChannelDisplayType.CirclePoints:
                 DrawMarkers(drawingContext, points, brush, safePointSize, cross: false);
                 break;
-            case ChannelDisplayType.CrossMarker:
+            case ChannelDisplayType.CrossPoints:
                 DrawMarkers(drawingContext, points, brush, safePointSize, cross: true);
                 break;
-            case ChannelDisplayType.Combined:
+            case ChannelDisplayType.LineWithCirclePoints:
                 DrawLine(drawingContext, points, pen);
                 DrawMarkers(drawingContext, points, brush, safePointSize, cross: false);
                 break;
-            case ChannelDisplayType.CrossCombined:
+            case ChannelDisplayType.LineWithCrossPoints:
                 DrawLine(drawingContext, points, pen);
                 DrawMarkers(drawingContext, points, brush, safePointSize, cross: true);
                 break;
-            case ChannelDisplayType.Vertical:
+            case ChannelDisplayType.ImpulseStem:
                 foreach (var point in points) drawingContext.DrawLine(pen, new Point(point.X, baseline), point);
                 break;
-            case ChannelDisplayType.Area:
+            case ChannelDisplayType.FilledArea:
                 DrawFill(drawingContext, points, baseline, brush, pen);
                 break;
             // Line, and any value not listed, draws a plain polyline.

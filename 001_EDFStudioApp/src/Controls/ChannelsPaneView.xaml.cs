@@ -168,7 +168,14 @@ public partial class ChannelsPaneView : System.Windows.Controls.UserControl, ICh
         _syncingChannelSelection = true;
         try
         {
-            SignalsGrid.ItemsSource = result.Rows;
+            // Grouping by unit goes through a grouped view, which the grid's GroupStyle shows as
+            // collapsible sections keyed by the unit text.
+            var rows = new System.Windows.Data.ListCollectionView((System.Collections.IList)result.Rows);
+            if (_browser.Query.Grouping == ChannelGrouping.ByPhysicalUnit)
+            {
+                rows.GroupDescriptions.Add(new System.Windows.Data.PropertyGroupDescription(nameof(ChannelTreeRow.Unit)));
+            }
+            SignalsGrid.ItemsSource = rows;
             RestoreVisibleSelection();
         }
         finally
@@ -404,8 +411,8 @@ public partial class ChannelsPaneView : System.Windows.Controls.UserControl, ICh
             _document.State.Channels.SetVisibleChannels(state.VisibleSourceChannels());
             _channelTable.RequestPresentationRender(_channelTable.Session);
         }
-        // Because of operator precedence this parses as (changed && SelectAll) or ClearSelection
-        // or SelectVisible, so the last two count as selection changes even when nothing changed.
+        // "is A or B or C" is a single pattern, so only a real change by one of the three
+        // selection actions counts as a selection change.
         var selectionChanged = changed && action is ChannelAction.SelectAll or ChannelAction.ClearSelection or ChannelAction.SelectVisible;
         if (selectionChanged)
         {

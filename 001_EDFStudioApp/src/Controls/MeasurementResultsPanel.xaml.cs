@@ -162,7 +162,7 @@ public partial class MeasurementResultsPanel : UserControl
         // listeners see an outcome.
         if (_clipboard is null)
         {
-            CopyReported?.Invoke(this, new MeasurementCopyEventArgs(false, "Nothing to copy."));
+            CopyReported?.Invoke(this, new MeasurementCopyEventArgs(false, "The clipboard is unavailable."));
             return;
         }
 

@@ -82,9 +82,9 @@ public partial class MeasurementsPaneView : UserControl, IMeasurementsPane
         var snapshot = _document.State.Measurements.Snapshot;
         var value = _measurementValues.StateFor(_document.Id);
         var delta = TimeDeltaState.FromSnapshot(_document.Id, _document.State.RecordingDurationSeconds, snapshot);
-        // The controller's amplitude state is used only in the AmplitudeDeltaSelected phase; in
+        // The controller's amplitude state is used only in the TwoPointCompleted phase; in
         // other phases it comes from the snapshot's phase.
-        var amp = snapshot.Phase == MeasurementPhase.AmplitudeDeltaSelected
+        var amp = snapshot.Phase == MeasurementPhase.TwoPointCompleted
             ? _amplitudeDeltas.StateFor(_document.Id)
             : AmplitudeDeltaState.FromPhase(snapshot);
         var regionStats = _regionStats.StateFor(_document.Id);
