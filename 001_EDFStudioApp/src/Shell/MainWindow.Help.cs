@@ -25,22 +25,23 @@ public partial class MainWindow
     private void CreateUpdateServices()
     {
         UpdateSettings settings;
+        var transport = new HttpUpdateTransport();
         try
         {
             settings = UpdateSettings.Load();
+            // The discovery service refuses settings it cannot use (a feed address that is not https).
+            _discovery = new UpdateDiscoveryService(
+                transport,
+                new NetSparkleEd25519FeedSignatureVerifier(settings.TrustedKeys),
+                new UpdateFeedParser(),
+                settings.Discovery,
+                new FileUpdateHighWaterMarkStore());
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or InvalidDataException or UriFormatException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or InvalidDataException or UriFormatException or InvalidOperationException)
         {
             return;
         }
 
-        var transport = new HttpUpdateTransport();
-        _discovery = new UpdateDiscoveryService(
-            transport,
-            new NetSparkleEd25519FeedSignatureVerifier(settings.TrustedKeys),
-            new UpdateFeedParser(),
-            settings.Discovery,
-            new FileUpdateHighWaterMarkStore());
         _updates = new UpdateCommands(_discovery, new FileUpdatePreferencesStore(), _version);
         _downloader = new UpdatePackageDownloader(
             transport,
