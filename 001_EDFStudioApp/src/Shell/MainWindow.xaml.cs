@@ -131,7 +131,13 @@ public partial class MainWindow : Window
             _toolPanes,
             _host,
             () => _ = OpenRecordingsFromDialogAsync(),
-            _layout.Reset,
+            () =>
+            {
+                // The default layout re-adds every tab; the active recording's tab comes to the front again.
+                _layout.Reset();
+                if (_workspace.ActiveDocument is { } active)
+                    OnWorkspaceActiveDocumentChanged(active);
+            },
             _wheelZoom,
             new WorkbenchFocusModeController(_host));
         _viewFactory = new RecordingDocumentViewFactory(
@@ -411,7 +417,8 @@ public partial class MainWindow : Window
             if (await ConfirmProjectCloseAsync())
             {
                 _closeConfirmed = true;
-                Close();
+                // WPF refuses a Close inside the Closing event, so it is posted to run after it.
+                Dispatcher.InvokeAsync(Close);
             }
         }
         finally
@@ -425,6 +432,8 @@ public partial class MainWindow : Window
     {
         _recoveryTimer.Stop();
         _closeCleanup.SaveOpenLayouts();
+        // Focus mode's hidden panes are put back first, so the saved layout is the user's own.
+        _commands.RestoreWaveformFocusMode();
         _layout.Save();
         _projects.ExitedCleanly();
         _commands.Dispose();
