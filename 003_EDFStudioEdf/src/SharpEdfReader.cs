@@ -584,6 +584,7 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
         }
 
         long completedRecords = 0;
+        double recordingStartOffset = 0;
         foreach (int channelIndex in annotationChannelIndices)
         {
             ObserveCheckpoint(ReadCheckpointKind.AnnotationChannel, channelIndex, 0, allAnnotations.Count);
@@ -605,16 +606,27 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
                             completedRecords,
                             totalRecords));
                     }
-                });
+                },
+                out double firstTalOnset);
+            // Only the first annotation signal holds the time-keeping TALs.
+            if (channelIndex == annotationChannelIndices[0])
+                recordingStartOffset = firstTalOnset;
             allAnnotations.AddRange(channelAnnotations);
         }
 
-        // Sort by time, keeping source order for equal times
+        // Sort by time, keeping source order for equal times. Onsets count from the header's start
+        // second; the first data record starts the recording's sub-second start later, which the
+        // first time-keeping TAL holds, so onsets are taken back by it to line up with the samples.
         var sortedAnnotations = allAnnotations
             .Select((annotation, sourceOrder) => (annotation, sourceOrder))
             .OrderBy(item => item.annotation.TimeSeconds)
             .ThenBy(item => item.sourceOrder)
-            .Select(item => item.annotation)
+            .Select(item => recordingStartOffset == 0 ? item.annotation : new Annotation
+            {
+                TimeSeconds = item.annotation.TimeSeconds - recordingStartOffset,
+                DurationSeconds = item.annotation.DurationSeconds,
+                Text = item.annotation.Text
+            })
             .ToList();
 
         if (totalRecords > 0)
@@ -633,12 +645,16 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
         return channel.IsAnnotation;
     }
 
+    /// <param name="firstTalOnset">The onset of the channel's first TAL, which in the first
+    /// annotation signal is the time-keeping TAL of the first data record; 0 without one.</param>
     private List<Annotation> ReadAnnotationsFromChannel(
         int channelIndex,
         CancellationToken cancellationToken,
-        Action recordCompleted)
+        Action recordCompleted,
+        out double firstTalOnset)
     {
         var annotations = new List<Annotation>();
+        firstTalOnset = 0;
 
         if (_currentFilePath is null || Recording is null || Channels is null)
             return annotations;
@@ -693,7 +709,13 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
                 }
 
                 // Parse TALs from the complete byte stream
-                annotations = ParseAnnotationBytes(allAnnotationBytes.ToArray(), cancellationToken);
+                byte[] annotationBytes = allAnnotationBytes.ToArray();
+                int firstOnsetEnd = Array.IndexOf(annotationBytes, (byte)20);
+                if (firstOnsetEnd > 0 &&
+                    TryParseTalNumber(annotationBytes.AsSpan(0, firstOnsetEnd), out double onset) &&
+                    double.IsFinite(onset))
+                    firstTalOnset = onset;
+                annotations = ParseAnnotationBytes(annotationBytes, cancellationToken);
             }
         }
         catch (OperationCanceledException)

@@ -135,6 +135,17 @@ public partial class RecordingDocumentView : UserControl, IRecordingDocumentView
             _theme));
     }
 
+    /// <summary>
+    /// The measurements were changed outside the view (the exact region editor, a restored
+    /// project): the overlays draw them through the measurement-change path. The caller handles
+    /// the change, so it is not reported again as a snapshot change.
+    /// </summary>
+    public void RefreshMeasurementOverlays()
+    {
+        _measurementRevision = Document.State.Measurements.Revision;
+        AfterMeasurementChange();
+    }
+
     public void ActivateInteractionTool(InteractionTool tool)
     {
         var previous = CurrentTool;

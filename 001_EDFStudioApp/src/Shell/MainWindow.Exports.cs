@@ -57,7 +57,7 @@ public partial class MainWindow
         if (dialog.ShowDialog() != true)
             return;
         var format = dialog.OutputFormat;
-        if (AskExportPath(document, "Export waveform image", "-waveform" + WaveformImageFormatPolicy.Extension(format), WaveformImageFormatPolicy.FileFilter(format)) is { } path)
+        if (AskExportPath(document, "Export waveform image", "-waveform." + WaveformImageFormatPolicy.Extension(format), WaveformImageFormatPolicy.FileFilter(format)) is { } path)
             await RunExportAsync(document, new WaveformImageExporter(snapshot, dialog.OutputWidth, dialog.OutputHeight, format), path);
     }
 

@@ -16,7 +16,7 @@ namespace EDFStudio.App.Shell;
 /// </summary>
 public partial class MainWindow
 {
-    private const string RecordingFilter = "EDF, EDF+ and BDF recordings (*.edf;*.bdf;*.rec)|*.edf;*.bdf;*.rec|All files (*.*)|*.*";
+    private const string RecordingFilter = "EDF, EDF+ and BDF recordings (*.edf;*.bdf)|*.edf;*.bdf|All files (*.*)|*.*";
     private static readonly string ProjectFilter = $"EDF Workbench projects (*{FileProjectStore.Extension})|*{FileProjectStore.Extension}";
 
     private async Task OpenRecordingsFromDialogAsync()

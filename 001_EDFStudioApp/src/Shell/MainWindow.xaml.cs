@@ -292,6 +292,7 @@ public partial class MainWindow : Window
         foreach (var view in _views.Values)
         {
             view.RequestRender();
+            view.RefreshMeasurementOverlays();
             RescheduleMeasurements(view.Document);
         }
 
@@ -326,7 +327,7 @@ public partial class MainWindow : Window
         if (!_views.TryGetValue(WorkbenchItemId.ForDocument(e.DocumentId), out var view))
             return;
         _projects.Session.MarkDirty();
-        view.RequestRender();
+        view.RefreshMeasurementOverlays();
         RescheduleMeasurements(view.Document);
         if (ReferenceEquals(_context.ActiveView, view))
             _frequencyPane.Reschedule();

@@ -49,21 +49,8 @@ public static class ChannelPresentationTreeProjection
         var byIndex = sources.ToDictionary(r => r.Index);
         var matchedSourceIndices = new HashSet<int>();
         var rows = new List<ChannelTreeRow>();
-        IEnumerable<ChannelPresentationNode> visibleItems = snapshot.Items;
-        // When the snapshot is just one canonical item per source, rows follow the order of the
-        // source list and not the snapshot order.
-        if (snapshot.Items.Count == sources.Count
-            && snapshot.Items.All(item => item is ChannelPresentationChannel { IsCanonical: true }))
-        {
-            var canonical = snapshot.Items.Cast<ChannelPresentationChannel>()
-                .ToDictionary(item => item.SourceChannelIndex);
-            visibleItems = sources
-                .Where(row => canonical.ContainsKey(row.Index))
-                .Select(row => canonical[row.Index])
-                .ToArray();
-        }
-
-        foreach (var node in visibleItems)
+        // Rows follow the snapshot order, which is the order the waveform draws.
+        foreach (var node in snapshot.Items)
         {
             // A channel whose source index is not among the sources is skipped without a row.
             if (node is ChannelPresentationChannel channel && byIndex.TryGetValue(channel.SourceChannelIndex, out var row))

@@ -67,6 +67,25 @@ public sealed class FileLoadingServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task ReadAnnotations_SubSecondStart_OnsetsCountFromTheFirstSample()
+    {
+        var path = Write("late.edf", EDFileType.EDFPlus, writer =>
+        {
+            writer.SetStartDateTime(2024, 1, 1, 22, 0, 0, 250);
+            for (var second = 0; second < 3; second++)
+            {
+                writer.WritePhysicalSamples(new double[10]);
+            }
+            writer.WriteAnnotationUTF8("Lights off", 1_250_000);
+        });
+
+        var document = (await _service.TryLoad(path)).Result!.Document;
+        var annotations = await _sessions.ExecuteAsync(document.Id, path, (reader, ct) => reader.ReadAnnotations(ct));
+
+        Assert.Equal(1.25, Assert.Single(annotations).TimeSeconds, 6);
+    }
+
+    [Fact]
     public async Task TryLoad_Bdf_ReadsThreeByteSamples()
     {
         var path = Write("wide.bdf", EDFileType.BDFPlus, writer =>

@@ -88,6 +88,18 @@ public sealed class ChannelsPaneModelTests
     }
 
     [Fact]
+    public void Tree_RowsFollowThePresentationOrder_AfterAPin()
+    {
+        var presentations = _document.State.Presentations;
+        Assert.True(presentations.Pin(presentations.GetCanonicalItemId(2)));
+
+        var tree = ChannelPresentationTreeProjection.Create(
+            presentations.CaptureSnapshot(), _table.Rows, ChannelQuery.Default, _ => false, (_, _) => { });
+
+        Assert.Equal(["ECG", "EEG Fp1", "EEG Fp2"], tree.Rows.Select(row => row.Label));
+    }
+
+    [Fact]
     public void GroupingByUnit_PutsPinnedFirst_UnitsInSourceOrder_AndAnnotationsLast()
     {
         ChannelRowData Row(int index, string label, string unit, bool pinned = false, ChannelRowKind kind = ChannelRowKind.Signal) =>
