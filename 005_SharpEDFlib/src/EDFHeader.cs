@@ -249,9 +249,11 @@ namespace SharpEDFlib
                     signals.PhysicalMaximums.Add(signal->phys_max);
                     signals.DigitalMinimums.Add(signal->dig_min);
                     signals.DigitalMaximums.Add(signal->dig_max);
-                    var vScale = EDFTool.CalculateVScale(signal->phys_min, signal->phys_max, signal->dig_min, signal->dig_max);
+                    // Not through EDFTool, whose checks are for signals to write: a read signal whose
+                    // physical maximum is below its minimum is inverted and gets a negative scale.
+                    var vScale = (signal->phys_max - signal->phys_min) / (signal->dig_max - signal->dig_min);
                     signals.VScaleFactors.Add(vScale);
-                    signals.VOffsets.Add(EDFTool.CalculateDigitalOffset(signal->phys_max, signal->dig_max, vScale));
+                    signals.VOffsets.Add(signal->phys_max / vScale - signal->dig_max);
                     signals.Prefilterings.Add(StringHelper.CStrToString(signal->prefilter, true));
                     signals.SampleCountPerDataRecords.Add(signal->smp_in_datarecord);
                     signals.TotalSamples.Add((int)signal->smp_in_file);

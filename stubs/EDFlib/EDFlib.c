@@ -14,6 +14,12 @@
  *    writers take onset and duration in microseconds (as EDFWriter passes them) and convert them
  *    to 1.23's units of 100 microseconds, and the annotation signal position is applied when the
  *    writer closes the file, by moving the annotation signal(s) in the finished file.
+ *  - 1.23 writes only EDF+ and BDF+: a plain EDF or BDF file is opened as EDF+ or BDF+ and, when
+ *    the writer closes it, made plain by dropping the annotation signal(s) from the finished file
+ *    and blanking the reserved field ("24BIT" for BDF; the patient and recording fields keep the
+ *    text 1.23 wrote there); annotation writes to it are refused.
+ *  - 1.23's Latin-1 annotation writer cuts its UTF-8 result to the input's length, so the
+ *    Latin-1 writers convert the text to UTF-8 here and hand it to the UTF-8 writer.
  *
  * Everything else is forwarded unchanged. Built by stubs/EDFlib/EDFlib.targets.
  */
@@ -23,6 +29,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 
 /* 1.23 declares these with the types of its own structs or another return type; they are
    declared here under other names, and defined below in the C# layout. */
@@ -120,6 +127,7 @@ static void *real(const char *name)
 struct writer {
   int handle;
   int annot_pos;
+  int plain;
   char *path;
 };
 
@@ -135,7 +143,7 @@ static struct writer *find_writer(int handle)
   return NULL;
 }
 
-static int add_writer(int handle, const char *path)
+static int add_writer(int handle, const char *path, int plain)
 {
   if (handle < 0) return handle;
   for (int i = 0; i < MAX_WRITERS; i++) {
@@ -143,6 +151,7 @@ static int add_writer(int handle, const char *path)
       writers[i].path = strdup(path);
       writers[i].handle = handle;
       writers[i].annot_pos = EDF_ANNOT_IDX_POS_END;
+      writers[i].plain = plain;
       break;
     }
   }
@@ -159,13 +168,14 @@ static long field_number(const unsigned char *p, int len)
 }
 
 /* 1.23 writes the annotation signals after the data signals. This moves them to the start or
-   into the middle of the signal list, in the header and in every data record. */
-static int move_annotation_signals(const char *path, int pos)
+   into the middle of the signal list, in the header and in every data record; for a plain EDF or
+   BDF file it drops them instead and makes the EDF+/BDF+ header a plain one. */
+static int move_annotation_signals(const char *path, int pos, int plain)
 {
   static const int widths[] = { 16, 80, 8, 8, 8, 8, 8, 80, 8, 32 };
   FILE *f;
-  long size, ns, hdrsize, recsize = 0, records;
-  unsigned char *in = NULL, *out = NULL;
+  long size, ns, nout, hdrsize, recsize = 0, records;
+  unsigned char *in = NULL, *out = NULL, *dst;
   int *order = NULL, *samples = NULL, bps, ndata = 0, n = 0, result = -1;
 
   f = fopen(path, "r+b");
@@ -192,7 +202,7 @@ static int move_annotation_signals(const char *path, int pos)
     }
     if (pass == 0) ndata = n;
   }
-  if (ndata < ns) {
+  if (ndata < ns && !plain) {
     /* rotate the annotation signals to index 0 (start) or ndata / 2 (middle) */
     int at = pos == EDF_ANNOT_IDX_POS_START ? 0 : ndata / 2;
     int *rotated = malloc(ns * sizeof(int)), k = 0;
@@ -204,25 +214,37 @@ static int move_annotation_signals(const char *path, int pos)
     free(rotated);
   }
 
+  nout = plain ? ndata : ns;
   memcpy(out, in, 256);
+  if (plain) {
+    char text[16];
+    memset(out + 192, ' ', 44);
+    if (in[0] == 0xff) memcpy(out + 192, "24BIT", 5);
+    snprintf(text, sizeof(text), "%-8ld", 256 * (nout + 1));
+    memcpy(out + 184, text, 8);
+    snprintf(text, sizeof(text), "%-4ld", nout);
+    memcpy(out + 252, text, 4);
+  }
   for (int i = 0; i < ns; i++) samples[i] = (int)field_number(in + 256 + 216 * ns + 8 * i, 8);
-  for (int fld = 0, off = 256; fld < 10; off += widths[fld] * ns, fld++) {
-    for (int j = 0; j < ns; j++) memcpy(out + off + widths[fld] * j, in + off + widths[fld] * order[j], widths[fld]);
+  for (int fld = 0, off = 256, at = 256; fld < 10; off += widths[fld] * ns, at += widths[fld] * nout, fld++) {
+    for (int j = 0; j < nout; j++) memcpy(out + at + widths[fld] * j, in + off + widths[fld] * order[j], widths[fld]);
   }
   for (int i = 0; i < ns; i++) recsize += (long)samples[i] * bps;
   if (recsize <= 0) goto done;
   records = (size - hdrsize) / recsize;
   memcpy(out + hdrsize, in + hdrsize, size - hdrsize);
+  dst = out + 256 * (nout + 1);
   for (long r = 0; r < records; r++) {
-    unsigned char *dst = out + hdrsize + r * recsize;
-    for (int j = 0; j < ns; j++) {
+    for (int j = 0; j < nout; j++) {
       long src = 0;
       for (int i = 0; i < order[j]; i++) src += (long)samples[i] * bps;
       memcpy(dst, in + hdrsize + r * recsize + src, (size_t)samples[order[j]] * bps);
       dst += (long)samples[order[j]] * bps;
     }
   }
-  if (fseek(f, 0, SEEK_SET) == 0 && fwrite(out, 1, size, f) == (size_t)size) result = 0;
+  if (plain) size = dst - out;
+  if (fseek(f, 0, SEEK_SET) == 0 && fwrite(out, 1, size, f) == (size_t)size && fflush(f) == 0 &&
+      ftruncate(fileno(f), size) == 0) result = 0;
 
 done:
   if (fclose(f) != 0) result = -1;
@@ -338,7 +360,7 @@ EXPORT int edfclose_file(int handle)
   int result = fn(handle);
 
   if (w != NULL) {
-    if (result == 0 && w->annot_pos != EDF_ANNOT_IDX_POS_END) result = move_annotation_signals(w->path, w->annot_pos);
+    if (result == 0 && (w->plain || w->annot_pos != EDF_ANNOT_IDX_POS_END)) result = move_annotation_signals(w->path, w->annot_pos, w->plain);
     free(w->path);
     w->path = NULL;
   }
@@ -374,14 +396,16 @@ EXPORT int edflib_get_handle(int file_number)
 EXPORT int edfopen_file_writeonly(const char *path, int filetype, int number_of_signals)
 {
   REAL("edfopen_file_writeonly", edfopen_file_writeonly);
-  return add_writer(fn(path, filetype, number_of_signals), path);
+  int plain = filetype == EDFLIB_FILETYPE_EDF || filetype == EDFLIB_FILETYPE_BDF;
+  return add_writer(fn(path, filetype + plain, number_of_signals), path, plain);
 }
 
 EXPORT int edfopen_file_writeonly_with_params(const char *path, int filetype, int number_of_signals,
                                               int samplefrequency, double phys_max_min, const char *phys_dim)
 {
   REAL("edfopen_file_writeonly_with_params", edfopen_file_writeonly_with_params);
-  return add_writer(fn(path, filetype, number_of_signals, samplefrequency, phys_max_min, phys_dim), path);
+  int plain = filetype == EDFLIB_FILETYPE_EDF || filetype == EDFLIB_FILETYPE_BDF;
+  return add_writer(fn(path, filetype + plain, number_of_signals, samplefrequency, phys_max_min, phys_dim), path, plain);
 }
 
 EXPORT int edf_set_annot_chan_idx_pos(int handle, int pos)
@@ -405,29 +429,47 @@ EXPORT int edf_set_gender(int handle, int gender)
   return fn(handle, gender);
 }
 
+/* Latin-1 text as UTF-8, in memory the caller frees; NULL if out of memory */
+static char *latin1_to_utf8(const char *latin1)
+{
+  char *utf8 = malloc(2 * strlen(latin1) + 1), *p = utf8;
+
+  if (utf8 == NULL) return NULL;
+  for (const unsigned char *c = (const unsigned char *)latin1; *c; c++) {
+    if (*c < 0x80) *p++ = *c;
+    else { *p++ = 0xc0 | *c >> 6; *p++ = 0x80 | (*c & 0x3f); }
+  }
+  *p = 0;
+  return utf8;
+}
+
 /* onset and duration in microseconds; 1.23 takes units of 100 microseconds, and -1 for no duration */
 EXPORT int edfwrite_annotation_utf8_hr(int handle, long long onset, long long duration, const char *description)
 {
-  REAL("edfwrite_annotation_utf8", edfwrite_annotation_utf8);
-  return fn(handle, onset / 100, duration < 0 ? -1 : duration / 100, description);
+  return edfwrite_annotation_utf8(handle, onset / 100, duration < 0 ? -1 : duration / 100, description);
 }
 
 EXPORT int edfwrite_annotation_latin1_hr(int handle, long long onset, long long duration, const char *description)
 {
-  REAL("edfwrite_annotation_latin1", edfwrite_annotation_latin1);
-  return fn(handle, onset / 100, duration < 0 ? -1 : duration / 100, description);
+  return edfwrite_annotation_latin1(handle, onset / 100, duration < 0 ? -1 : duration / 100, description);
 }
 
 EXPORT int edfwrite_annotation_utf8(int handle, long long onset, long long duration, const char *description)
 {
   REAL("edfwrite_annotation_utf8", edfwrite_annotation_utf8);
+  struct writer *w = find_writer(handle);
+
+  if (w != NULL && w->plain) return -1;
   return fn(handle, onset, duration, description);
 }
 
 EXPORT int edfwrite_annotation_latin1(int handle, long long onset, long long duration, const char *description)
 {
-  REAL("edfwrite_annotation_latin1", edfwrite_annotation_latin1);
-  return fn(handle, onset, duration, description);
+  char *utf8 = latin1_to_utf8(description);
+  int result = utf8 == NULL ? -1 : edfwrite_annotation_utf8(handle, onset, duration, utf8);
+
+  free(utf8);
+  return result;
 }
 
 EXPORT int edf_set_samplefrequency(int handle, int edfsignal, int samplefrequency)

@@ -143,6 +143,61 @@ public sealed class EDFReadWriteTests : IDisposable
         Assert.Throws<EDFException>(() => new EDFReader(path));
     }
 
+    [Theory]
+    [InlineData(EDFileType.EDF, "", 2)]
+    [InlineData(EDFileType.BDF, "24BIT", 3)]
+    public void PlainEdfAndBdf_WriteThenRead_HaveTheirSamplesAndNoAnnotationSignal(EDFileType fileType, string reserved, int bytesPerSample)
+    {
+        var path = Path.Combine(folder_, $"plain.{fileType}");
+        using (var writer = new EDFWriter(path, fileType, 1, 10, 100, "uV"))
+        {
+            writer.WriteDigitalSamples(Enumerable.Range(0, 10).ToArray());
+            writer.WriteDigitalSamples(Enumerable.Range(10, 10).ToArray());
+            Assert.Throws<EDFException>(() => writer.WriteAnnotationUTF8("Mark", 0));
+        }
+
+        var bytes = File.ReadAllBytes(path);
+        Assert.Equal(("512     ", reserved, "1   "), (Encoding.ASCII.GetString(bytes, 184, 8), Encoding.ASCII.GetString(bytes, 192, 44).TrimEnd(), Encoding.ASCII.GetString(bytes, 252, 4)));
+        Assert.Equal(512 + 20 * bytesPerSample, bytes.Length);
+        using var reader = new EDFReader(path);
+        var samples = new int[20];
+        Assert.Equal((fileType, 1), (reader.Header.FileType, reader.Header.TotalSignalCount));
+        Assert.Equal(20, reader.ReadDigitalSamples(0, samples));
+        Assert.Equal(Enumerable.Range(0, 20), samples);
+    }
+
+    [Fact]
+    public void Latin1Annotation_ReadsBackWithItsNonAsciiCharacters()
+    {
+        var path = Path.Combine(folder_, "latin1.edf");
+        using (var writer = new EDFWriter(path, EDFileType.EDFPlus, 1, 10, 100, "uV"))
+        {
+            writer.WriteDigitalSamples(new int[10]);
+            writer.WriteAnnotationLatin1("Café crème", 0, -1);
+        }
+
+        using var reader = new EDFReader(path, EDFReadFlag.ReadAllAnnotations);
+        Assert.Equal("Café crème", reader.ReadAnnotation(0).Annotation);
+    }
+
+    [Fact]
+    public void InvertedPhysicalRange_ReadsBackWithItsPhysicalValues()
+    {
+        var path = Path.Combine(folder_, "inverted.edf");
+        using (var writer = new EDFWriter(path, EDFileType.EDFPlus, 1, 10, 100, "uV"))
+        {
+            writer.SetPhysicalMaximum(0, -100);
+            writer.SetPhysicalMinimum(0, 100);
+            writer.WritePhysicalSamples(Enumerable.Range(0, 10).Select(i => i * 10.0).ToArray());
+        }
+
+        using var reader = new EDFReader(path);
+        var samples = new double[10];
+        reader.ReadPhysicalSamples(0, samples);
+        Assert.Equal(Enumerable.Range(0, 10).Select(i => i * 10.0), samples.Select(v => Math.Round(v, 2)));
+        Assert.True(reader.Header.Signals.VScaleFactors[0] < 0);
+    }
+
     /// <summary>EDF+ file with two signals of 10 samples a second for 2 seconds: 0, 1, 2, ... and 0, -1, -2, ...</summary>
     private string WriteRamp(string name, EDFAnnotationSignalPosition? position)
     {
