@@ -16,8 +16,9 @@
  *    writer closes the file, by moving the annotation signal(s) in the finished file.
  *  - 1.23 writes only EDF+ and BDF+: a plain EDF or BDF file is opened as EDF+ or BDF+ and, when
  *    the writer closes it, made plain by dropping the annotation signal(s) from the finished file
- *    and blanking the reserved field ("24BIT" for BDF; the patient and recording fields keep the
- *    text 1.23 wrote there); annotation writes to it are refused.
+ *    and blanking the reserved field ("24BIT" for BDF); the patient and recording fields keep
+ *    their subfields as free text, without EDF+'s "X" placeholders and "Startdate"; annotation
+ *    writes to it are refused.
  *  - 1.23's Latin-1 annotation writer cuts its UTF-8 result to the input's length, so the
  *    Latin-1 writers convert the text to UTF-8 here and hand it to the UTF-8 writer.
  *
@@ -167,6 +168,25 @@ static long field_number(const unsigned char *p, int len)
   return strtol(text, NULL, 10);
 }
 
+/* An EDF+ identification field (80 characters) as plain EDF free text: its subfields without
+   the "X" placeholders and without the first skip subfields, one space apart. */
+static void plain_identification(unsigned char *dst, const unsigned char *src, int skip)
+{
+  char field[81], *save, *word;
+  int n = 0;
+
+  memcpy(field, src, 80);
+  field[80] = 0;
+  memset(dst, ' ', 80);
+  for (word = strtok_r(field, " ", &save); word != NULL; word = strtok_r(NULL, " ", &save)) {
+    if (skip > 0) { skip--; continue; }
+    if (strcmp(word, "X") == 0) continue;
+    if (n > 0) dst[n++] = ' ';
+    memcpy(dst + n, word, strlen(word));
+    n += strlen(word);
+  }
+}
+
 /* 1.23 writes the annotation signals after the data signals. This moves them to the start or
    into the middle of the signal list, in the header and in every data record; for a plain EDF or
    BDF file it drops them instead and makes the EDF+/BDF+ header a plain one. */
@@ -218,6 +238,8 @@ static int move_annotation_signals(const char *path, int pos, int plain)
   memcpy(out, in, 256);
   if (plain) {
     char text[16];
+    plain_identification(out + 8, in + 8, 0);
+    plain_identification(out + 88, in + 88, 2); /* without "Startdate dd-MMM-yyyy" */
     memset(out + 192, ' ', 44);
     if (in[0] == 0xff) memcpy(out + 192, "24BIT", 5);
     snprintf(text, sizeof(text), "%-8ld", 256 * (nout + 1));

@@ -151,6 +151,7 @@ public sealed class EDFReadWriteTests : IDisposable
         var path = Path.Combine(folder_, $"plain.{fileType}");
         using (var writer = new EDFWriter(path, fileType, 1, 10, 100, "uV"))
         {
+            writer.SetPatientName("Jane");
             writer.WriteDigitalSamples(Enumerable.Range(0, 10).ToArray());
             writer.WriteDigitalSamples(Enumerable.Range(10, 10).ToArray());
             Assert.Throws<EDFException>(() => writer.WriteAnnotationUTF8("Mark", 0));
@@ -161,7 +162,7 @@ public sealed class EDFReadWriteTests : IDisposable
         Assert.Equal(512 + 20 * bytesPerSample, bytes.Length);
         using var reader = new EDFReader(path);
         var samples = new int[20];
-        Assert.Equal((fileType, 1), (reader.Header.FileType, reader.Header.TotalSignalCount));
+        Assert.Equal((fileType, 1, "Jane", ""), (reader.Header.FileType, reader.Header.TotalSignalCount, reader.Header.PatientID, reader.Header.RecordID));
         Assert.Equal(20, reader.ReadDigitalSamples(0, samples));
         Assert.Equal(Enumerable.Range(0, 20), samples);
     }
