@@ -449,6 +449,7 @@ public sealed class AvalonDockWorkbenchHost : ContentControl, IWorkbenchHost, IW
             RebuildCurrentLayoutMaps();
             EnsureRegisteredToolPanesPresent();
             RewireAnchorableHidingHandlers();
+            RewireDocumentClosingHandlers();
             ClampFloatingWindows();
             return true;
         }
@@ -576,6 +577,31 @@ public sealed class AvalonDockWorkbenchHost : ContentControl, IWorkbenchHost, IW
         {
             anchorable.Hiding -= OnAnchorableHiding;
             anchorable.Hiding += OnAnchorableHiding;
+        }
+    }
+
+    private void RewireDocumentClosingHandlers()
+    {
+        // Deserialize builds fresh documents whose Closing subscription must
+        // be re-established (idempotent: -= then +=).
+        foreach (var document in _hosted.Values)
+        {
+            document.Closing -= OnRestoredDocumentClosing;
+            document.Closing += OnRestoredDocumentClosing;
+        }
+    }
+
+    private void OnRestoredDocumentClosing(object? sender, System.ComponentModel.CancelEventArgs e)
+    {
+        if (_suspendFrameworkEvents)
+        {
+            return;
+        }
+        if (sender is LayoutDocument document && document.ContentId is { Length: > 0 } contentId)
+        {
+            var args = new WorkbenchDocumentClosingEventArgs(WorkbenchItemId.FromSerialized(contentId));
+            DocumentClosing?.Invoke(this, args);
+            e.Cancel = args.Cancel;
         }
     }
 
