@@ -125,10 +125,10 @@ public sealed class EdfReaderSessionManager : IEdfReaderSessionManager
         catch
         {
             // A failed first open removes the entry so a later OpenAsync can retry; TryRemove only
-            // takes out whatever entry is currently stored under the id.
-            if (_sessions.TryRemove(documentId, out var failedEntry))
+            // takes out this open's own entry, never a newer one stored under the id.
+            if (_sessions.TryRemove(new KeyValuePair<RecordingDocumentId, SessionEntry>(documentId, entry)))
             {
-                failedEntry.Retire();
+                entry.Retire();
             }
 
             throw;
@@ -204,7 +204,7 @@ public sealed class EdfReaderSessionManager : IEdfReaderSessionManager
                 ThrowIfRetired();
                 if (_metadata is null)
                 {
-                    throw new InvalidOperationException("The EDF reader session has no metadata.");
+                    await OpenReaderAsync(cancellationToken).ConfigureAwait(false);
                 }
 
                 ValidateSource();
