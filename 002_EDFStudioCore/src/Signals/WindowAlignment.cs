@@ -13,7 +13,7 @@ public static class WindowAlignment
     public const SampleRounding StartRounding = SampleRounding.Floor;
 
     /// <summary>Rounding applied to a window's end edge.</summary>
-    public const SampleRounding EndRounding = SampleRounding.Floor;
+    public const SampleRounding EndRounding = SampleRounding.Ceiling;
 
     /// <summary>
     /// Align a bare time range — different rates, different <c>nSamples</c>,
@@ -34,7 +34,7 @@ public static class WindowAlignment
     {
         System.ArgumentNullException.ThrowIfNull(window);
 
-        // Both edges use floor rounding, per StartRounding and EndRounding; the returned range's
+        // Start uses floor and end uses ceiling rounding, per StartRounding and EndRounding; the returned range's
         // exact boundary behaviour is defined by SampleClock.ToSampleRange.
         return clock.ToSampleRange(window, StartRounding, EndRounding);
     }

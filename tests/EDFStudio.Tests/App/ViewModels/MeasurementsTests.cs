@@ -102,6 +102,11 @@ public sealed class MeasurementsTests
             (rms.Section, rms.Channel, rms.Unit, rms.RegionStartSeconds, rms.RegionEndSeconds, rms.Status));
         Assert.True(MeasurementResultsExportProjection.SectionHasResolvedResult(results, "Region statistics"));
         Assert.False(MeasurementResultsExportProjection.SectionHasResolvedResult(results, "Instant value"));
+
+        // The sample at 2.00 s lies inside a region that ends partway past it.
+        router.BeginRegion(document, 1.0);
+        Assert.True(router.CompleteRegion(document, 2.005).Accepted);
+        Assert.Equal(101, RegionStatisticsRequestFactory.TryCreate(document)!.Channels[0].AlignedRange.Count);
     }
 
     [Fact]
