@@ -728,14 +728,16 @@ public sealed class ChannelPresentationState
     {
         var region = Region(id);
         var local = region.FindIndex(node => node.Id == id);
-        // The row swaps with its neighbour in the same region. Because pinned rows are contiguous,
-        // the two rows are also adjacent in _items, except during MoveToTop, where the swap
-        // exchanges the row with the region's first row.
+        // The row moves to the position of the target row in the same region, and the rows between
+        // shift by one. Because pinned rows are contiguous, every row between them is in the same
+        // region too.
         var targetId = region[local + delta].Id;
         var candidate = _items.ToList();
         var left = candidate.FindIndex(node => node.Id == id);
         var right = candidate.FindIndex(node => node.Id == targetId);
-        (candidate[left], candidate[right]) = (candidate[right], candidate[left]);
+        var moved = candidate[left];
+        candidate.RemoveAt(left);
+        candidate.Insert(right, moved);
         return Replace(candidate);
     }
 

@@ -88,15 +88,21 @@ public sealed class ChannelsPaneModelTests
     }
 
     [Fact]
-    public void Tree_RowsFollowThePresentationOrder_AfterAPin()
+    public void Tree_RowsFollowThePresentationOrder_AfterAPinAndAMoveToTop()
     {
         var presentations = _document.State.Presentations;
+        IEnumerable<string> Labels() => ChannelPresentationTreeProjection.Create(
+            presentations.CaptureSnapshot(), _table.Rows, ChannelQuery.Default, _ => false, (_, _) => { })
+            .Rows.Select(row => row.Label);
         Assert.True(presentations.Pin(presentations.GetCanonicalItemId(2)));
 
-        var tree = ChannelPresentationTreeProjection.Create(
-            presentations.CaptureSnapshot(), _table.Rows, ChannelQuery.Default, _ => false, (_, _) => { });
+        Assert.Equal(["ECG", "EEG Fp1", "EEG Fp2"], Labels());
 
-        Assert.Equal(["ECG", "EEG Fp1", "EEG Fp2"], tree.Rows.Select(row => row.Label));
+        // Moved to the top from third place, the row takes the first place and the rows above it
+        // shift down by one.
+        Assert.True(presentations.Unpin(presentations.GetCanonicalItemId(2)));
+        Assert.True(presentations.MoveToTop(presentations.GetCanonicalItemId(1)));
+        Assert.Equal(["EEG Fp2", "ECG", "EEG Fp1"], Labels());
     }
 
     [Fact]
