@@ -1,7 +1,7 @@
 // Stand-in for Dirkster.AvalonDock's DockingManager: a WPF control that shows a LayoutRoot (a
 // document pane with closable tabs, anchorable panes with title bar, tabs and options menu, pane
 // groups and panels with splitters, floating windows) and reports closes and activation. Own code
-// written from what 001_EDFStudioApp/src/Workbench/AvalonDockWorkbenchHost.cs calls:
+// written from what EDFStudio.App/src/Workbench/AvalonDockWorkbenchHost.cs calls:
 // AnchorableContextMenu, DocumentHeaderTemplate, DocumentClosed, ActiveContentChanged,
 // ActiveContent, Layout, and the Control members Background, Foreground and BorderBrush.
 using System.ComponentModel;

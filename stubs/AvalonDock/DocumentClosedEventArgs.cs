@@ -1,5 +1,5 @@
 // Stand-in for Dirkster.AvalonDock's DocumentClosedEventArgs (the Document member that
-// 001_EDFStudioApp/src/Workbench/AvalonDockWorkbenchHost.cs reads).
+// EDFStudio.App/src/Workbench/AvalonDockWorkbenchHost.cs reads).
 using AvalonDock.Layout;
 
 namespace AvalonDock;

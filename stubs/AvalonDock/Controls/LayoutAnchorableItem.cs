@@ -1,5 +1,5 @@
 // Stand-in for Dirkster.AvalonDock's LayoutAnchorableItem: the data context of the tool-pane
-// context menu. 001_EDFStudioApp/src/Workbench/AvalonDockWorkbenchHost.cs binds its menu items to
+// context menu. EDFStudio.App/src/Workbench/AvalonDockWorkbenchHost.cs binds its menu items to
 // FloatCommand, DockCommand, DockAsDocumentCommand, AutoHideCommand and HideCommand by name.
 using System.Windows.Input;
 using AvalonDock.Layout;

@@ -1,5 +1,5 @@
 // Stand-in for Dirkster.AvalonDock's LayoutContent, LayoutDocument and LayoutAnchorable. Own code
-// written from what 001_EDFStudioApp/src/Workbench/AvalonDockWorkbenchHost.cs calls: ContentId,
+// written from what EDFStudio.App/src/Workbench/AvalonDockWorkbenchHost.cs calls: ContentId,
 // Title, ToolTip, Content, CanClose, CanFloat, IsActive, IsSelected, Floating*, Float(); on
 // documents Closing and Close(); on tool panes CanHide, CanAutoHide, Hiding, Hide(), Show(),
 // IsHidden, IsVisible.

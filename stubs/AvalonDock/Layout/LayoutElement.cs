@@ -1,6 +1,6 @@
 // Stand-in for Dirkster.AvalonDock's layout model base: ILayoutElement, LayoutElement, the child
 // collection and the positionable group base class. Own code written from what
-// 001_EDFStudioApp/src/Workbench/AvalonDockWorkbenchHost.cs calls (Parent, Root, Children.Add /
+// EDFStudio.App/src/Workbench/AvalonDockWorkbenchHost.cs calls (Parent, Root, Children.Add /
 // Insert / IndexOf / Remove / Count / indexer, DockWidth, DockHeight).
 using System.Collections.ObjectModel;
 using System.Windows;

@@ -1,6 +1,6 @@
 // Stand-in for Dirkster.AvalonDock's LayoutPanel, LayoutDocumentPane, LayoutAnchorablePane and
 // LayoutAnchorablePaneGroup. Own code written from what
-// 001_EDFStudioApp/src/Workbench/AvalonDockWorkbenchHost.cs calls.
+// EDFStudio.App/src/Workbench/AvalonDockWorkbenchHost.cs calls.
 using System.Windows.Controls;
 
 namespace AvalonDock.Layout;

@@ -1,5 +1,5 @@
 // Stand-in for Dirkster.AvalonDock's LayoutRoot and the Descendents() extension. Own code written
-// from what 001_EDFStudioApp/src/Workbench/AvalonDockWorkbenchHost.cs calls (RootPanel,
+// from what EDFStudio.App/src/Workbench/AvalonDockWorkbenchHost.cs calls (RootPanel,
 // Descendents()); the hidden and floating lists and the active content serve the other layout
 // types and the docking manager.
 namespace AvalonDock.Layout;

@@ -1,5 +1,5 @@
 // Stand-in for Dirkster.AvalonDock's XmlLayoutSerializer and LayoutSerializationCallbackEventArgs.
-// Own code written from what 001_EDFStudioApp/src/Workbench/AvalonDockWorkbenchHost.cs calls:
+// Own code written from what EDFStudio.App/src/Workbench/AvalonDockWorkbenchHost.cs calls:
 // the constructor over a DockingManager, Serialize(TextWriter), Deserialize(TextReader) and the
 // LayoutSerializationCallback event (Model, Content, Cancel). The XML form is this stand-in's own:
 // panels, groups and panes with their orientation and dock sizes, contents with their id, title

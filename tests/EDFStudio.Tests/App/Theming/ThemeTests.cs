@@ -60,9 +60,9 @@ public sealed class ThemeTests : IDisposable
     private static string AppFolder()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(directory!.FullName, "001_EDFStudioApp")))
+        while (!Directory.Exists(Path.Combine(directory!.FullName, "EDFStudio.App")))
             directory = directory.Parent;
-        return Path.Combine(directory.FullName, "001_EDFStudioApp");
+        return Path.Combine(directory.FullName, "EDFStudio.App");
     }
 
     private sealed class RecordingSurface : IWorkbenchThemeSurface
