@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EDFStudio.Tests.App.Controls;
 
-/// <summary>Job 2: the waveform view's series come from the file through the reader session.</summary>
+/// <summary>The waveform view's series come from the file through the reader session.</summary>
 public sealed class EdfVisibleWaveformLoaderTests : IDisposable
 {
     private readonly RecordingFiles _files = new();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace EDFStudio.Tests.App.Controls;
 
-/// <summary>Job 8: the frequency pane's analysis follows the selected region.</summary>
+/// <summary>The frequency pane's analysis follows the selected region.</summary>
 public sealed class FrequencyAnalysisRunnerTests
 {
     [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EDFStudio.Tests.App.Controls;
 
-/// <summary>Job 9: recording and user annotations of a document, the user's kept in the sidecar.</summary>
+/// <summary>Recording and user annotations of a document, the user's kept in the sidecar.</summary>
 public sealed class RecordingAnnotationsTests : IDisposable
 {
     private readonly RecordingFiles _files = new();

@@ -9,7 +9,7 @@ using Xunit;
 namespace EDFStudio.Tests.App.Measurements;
 
 /// <summary>
-/// Job 7: the controllers behind the Measurements pane resolve the point value, the two-point
+/// The controllers behind the Measurements pane resolve the point value, the two-point
 /// amplitude delta and the region statistics of a recording read from file, through Core's
 /// services, and keep them current as the measurement session changes.
 /// </summary>

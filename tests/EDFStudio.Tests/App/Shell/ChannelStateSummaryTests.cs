@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EDFStudio.Tests.App.Shell;
 
-/// <summary>Job 5: the status lines above the Channels pane's grid.</summary>
+/// <summary>The status lines above the Channels pane's grid.</summary>
 public sealed class ChannelStateSummaryTests
 {
     [Fact]

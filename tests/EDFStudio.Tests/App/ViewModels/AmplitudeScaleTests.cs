@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EDFStudio.Tests.App.ViewModels;
 
-/// <summary>Job 10: the amplitude scale dialog workflow, the active channel's scale editor, and wheel zoom.</summary>
+/// <summary>The amplitude scale dialog workflow, the active channel's scale editor, and wheel zoom.</summary>
 public sealed class AmplitudeScaleTests
 {
     private readonly RecordingDocument _document = Recordings.InMemory();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EDFStudio.Tests.App.ViewModels;
 
-/// <summary>Job 9: the annotations browser — search, filter, sort, summarize, navigate, export snapshot.</summary>
+/// <summary>The annotations browser — search, filter, sort, summarize, navigate, export snapshot.</summary>
 public sealed class AnnotationBrowserTests
 {
     private static readonly AnnotationBrowserItem[] Items =

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EDFStudio.Tests.App.ViewModels;
 
-/// <summary>Job 5: the Channels pane's model — visibility, selection, pinning, order, search, grouping.</summary>
+/// <summary>The Channels pane's model — visibility, selection, pinning, order, search, grouping.</summary>
 public sealed class ChannelsPaneModelTests
 {
     private readonly RecordingDocument _document = Recordings.InMemory();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EDFStudio.Tests.App.ViewModels;
 
-/// <summary>Job 8: the frequency analysis request, state and clipboard for the selected region.</summary>
+/// <summary>The frequency analysis request, state and clipboard for the selected region.</summary>
 public sealed class FrequencyAnalysisTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 namespace EDFStudio.Tests.App.ViewModels;
 
 /// <summary>
-/// Job 7: measurement tools and the Measurements pane's model — values, time and amplitude deltas,
+/// Measurement tools and the Measurements pane's model — values, time and amplitude deltas,
 /// region statistics, copy formatting and the exact region editor — over a recording read from file.
 /// </summary>
 public sealed class MeasurementsTests
