@@ -62,14 +62,14 @@ public partial class DisplayPreferencesDialog : Window
         // Invariant culture, so "2.5" parses the same in every locale; the same culture formats
         // the text in Populate.
         if (!double.TryParse(DefaultDurationText.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var duration) ||
-            !double.IsFinite(duration) || duration is < 0.1 or > 3600)
+            !double.IsFinite(duration) || duration is < WaveformDisplayPreferences.MinimumDefaultWindowSeconds or > WaveformDisplayPreferences.MaximumDefaultWindowSeconds)
         {
             ShowValidation("Initial duration must be between 0.1 and 3600 seconds.", DefaultDurationText);
             return;
         }
 
         if (!double.TryParse(LabelWidthText.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var width) ||
-            !double.IsFinite(width) || width is < 72 or > 260)
+            !double.IsFinite(width) || width is < WaveformDisplayPreferences.MinimumLabelGutterWidth or > WaveformDisplayPreferences.MaximumLabelGutterWidth)
         {
             ShowValidation("Label gutter width must be between 72 and 260.", LabelWidthText);
             return;

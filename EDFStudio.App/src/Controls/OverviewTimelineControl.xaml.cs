@@ -166,7 +166,7 @@ public partial class OverviewTimelineControl : UserControl
         // The handle is at least 24 pixels wide so it stays grabbable when zoomed far in; drag and
         // hit testing use the same minimum.
         var layout = NavigatorGeometry.Compute(
-            width, _model.NormalizedStart, _model.NormalizedEnd, minHandleWidth: 24d);
+            width, _model.NormalizedStart, _model.NormalizedEnd, minHandleWidth: NavigatorGeometry.MinHandleWidth);
         Canvas.SetLeft(Selection, layout.HandleLeft);
         Selection.Width = layout.HandleWidth;
         Selection.Height = height;
@@ -292,7 +292,7 @@ public partial class OverviewTimelineControl : UserControl
         var pixelX = e.GetPosition(TrackCanvas).X;
         Focus();
         var layout = NavigatorGeometry.Compute(
-            width, _model.NormalizedStart, _model.NormalizedEnd, minHandleWidth: 24d);
+            width, _model.NormalizedStart, _model.NormalizedEnd, minHandleWidth: NavigatorGeometry.MinHandleWidth);
         // Panning does nothing when the window covers the whole recording, so a press there counts
         // as a track click.
         if (NavigatorGeometry.IsOverHandle(pixelX, layout) && !_model.IsFullSpan)
@@ -348,7 +348,7 @@ public partial class OverviewTimelineControl : UserControl
             _dragStartTrackWidth,
             _dragStartWindowDuration,
             _dragStartRecordingDuration,
-            minHandleWidth: 24d);
+            minHandleWidth: NavigatorGeometry.MinHandleWidth);
         // The time delta is turned back into a fraction of the recording; the result is not
         // clamped.
         var normalized = _dragStartNormalized + (dragTimeDelta / _dragStartRecordingDuration);
