@@ -149,8 +149,7 @@ public partial class OverviewTimelineControl : UserControl
 
     private void Reposition()
     {
-        var range = ElapsedTimeFormatter.FormatRange(_model);
-        RangeText.Text = range;
+        RangeText.Text = ElapsedTimeFormatter.FormatRange(_model);
         var width = TrackCanvas.ActualWidth;
         var height = TrackCanvas.ActualHeight;
         RepositionDensity(width, height);
