@@ -119,8 +119,7 @@ public sealed class EdfReaderSessionManager : IEdfReaderSessionManager
 
         try
         {
-            var metadata = await entry.OpenInitialAsync(cancellationToken).ConfigureAwait(false);
-            return metadata;
+            return await entry.OpenInitialAsync(cancellationToken).ConfigureAwait(false);
         }
         catch
         {

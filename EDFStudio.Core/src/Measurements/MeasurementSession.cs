@@ -226,8 +226,7 @@ public sealed class MeasurementSession
         // 8 s → 3 s gives [3, 8].
         var regionStart = start <= end ? start : end;
         var regionEnd = start <= end ? end : start;
-        var region = new SelectedTimeRegion(_owner, regionStart, regionEnd);
-        _completedRegion = region;
+        _completedRegion = new SelectedTimeRegion(_owner, regionStart, regionEnd);
         _regionDraftStart = null;
         _regionDraftCurrent = null;
         _phase = MeasurementPhase.RegionCompleted;

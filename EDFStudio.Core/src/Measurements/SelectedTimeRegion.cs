@@ -10,8 +10,7 @@ public sealed record RegionAdjustmentContext(double RecordingDurationSeconds, do
     public static RegionAdjustmentContext Create(double recordingDurationSeconds, double? activeChannelSampleRate = null, IReadOnlyList<double>? annotationBoundaries = null) {
         // A null boundary list becomes an empty one, so regions built through Create can enumerate
         // boundaries without a null check.
-        RegionAdjustmentContext context = new(recordingDurationSeconds, activeChannelSampleRate, AnnotationBoundaries: annotationBoundaries ?? Array.Empty<double>());
-        return context;
+        return new(recordingDurationSeconds, activeChannelSampleRate, AnnotationBoundaries: annotationBoundaries ?? Array.Empty<double>());
     }
 }
 
