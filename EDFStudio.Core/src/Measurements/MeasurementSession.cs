@@ -249,10 +249,10 @@ public sealed class MeasurementSession
         // Unlike CompleteRegion, which accepts start equal to end, a replacement that is empty is
         // refused.
         if (region.IsEmpty) return MeasurementUpdateResult.Fail("Region start must be earlier than region end.");
-        var start = ValidateTime(region.Start);
-        if (start is not null) return MeasurementUpdateResult.Fail(start);
-        var end = ValidateTime(region.End);
-        if (end is not null) return MeasurementUpdateResult.Fail(end);
+        var startError = ValidateTime(region.Start);
+        if (startError is not null) return MeasurementUpdateResult.Fail(startError);
+        var endError = ValidateTime(region.End);
+        if (endError is not null) return MeasurementUpdateResult.Fail(endError);
         if (region.Equals(_completedRegion)) return MeasurementUpdateResult.Ok(false);
         _completedRegion = region;
         return Bumped();

@@ -161,14 +161,14 @@ public static class PresentationAmplitudeScaleCommands
 
         // An anchor outside the range is clamped to its nearer edge, so the proportion stays
         // within [0, 1].
-        var inverseScale = Math.Clamp(anchorAmplitude, current.Minimum, current.Maximum);
+        var clampedAnchor = Math.Clamp(anchorAmplitude, current.Minimum, current.Maximum);
         // The proportion of the anchor is preserved so it stays at the same screen position, e.g.
         // anchor 25 in [0, 100] zooms in to [5, 85].
-        var proportion = (inverseScale - current.Minimum) / currentHeight;
+        var proportion = (clampedAnchor - current.Minimum) / currentHeight;
         var newHeight = command == VerticalAmplitudeScaleCommand.ZoomIn
             ? currentHeight / ZoomFactor
             : currentHeight * ZoomFactor;
-        var newMinimum = inverseScale - proportion * newHeight;
+        var newMinimum = clampedAnchor - proportion * newHeight;
         var newMaximum = newMinimum + newHeight;
         // Rejects results that overflow, underflow to zero height, or round back to the same
         // range, so each counted notch really changed it.
@@ -192,7 +192,7 @@ public static class PresentationAmplitudeScaleCommands
         var item = presentations.Items.FirstOrDefault(candidate => candidate.Id == rowId);
         if (item is null) return ScaleUpdateResult.Fail("Select an ordinary channel or composite chart first.");
 
-        IReadOnlyList<ChannelPresentationChannel> actualRoles = item switch
+        IReadOnlyList<ChannelPresentationChannel> members = item switch
         {
             ChannelPresentationChannel channel => [channel],
             ChannelPresentationGroup group => group.Children,
@@ -201,8 +201,8 @@ public static class PresentationAmplitudeScaleCommands
         // Empty groups, stale source indices and annotation channels are refused, so only numeric
         // signals are scaled.
         if (
-            actualRoles.Count == 0
-            || actualRoles.Any(member =>
+            members.Count == 0
+            || members.Any(member =>
                 member.SourceChannelIndex < 0
                 || member.SourceChannelIndex >= document.Channels.Count
                 || document.Channels[member.SourceChannelIndex].IsAnnotation))

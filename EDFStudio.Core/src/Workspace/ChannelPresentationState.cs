@@ -1247,7 +1247,7 @@ public sealed class ChannelPresentationState
         var visibleBySource = oldChannels.GroupBy(channel => channel.SourceChannelIndex)
             .ToDictionary(group => group.Key, group => group.Any(channel => _visibleChannels.Contains(channel.Id)));
         var candidateChannels = EnumerateChannels(candidate).ToArray();
-        var visibleIds = candidate.SelectMany(EnumerateNodeIds).ToHashSet();
+        var candidateIds = candidate.SelectMany(EnumerateNodeIds).ToHashSet();
 
         // The new candidate is already valid, so computing both masks before assignment leaves no state exposed.
         var oldById = oldChannels.ToDictionary(channel => channel.Id, channel => channel);
@@ -1263,7 +1263,7 @@ public sealed class ChannelPresentationState
 
         _items = new ReadOnlyCollection<ChannelPresentationNode>(candidate);
         _pinnedRows.IntersectWith(candidate.Select(item => item.Id));
-        _selectedItems.IntersectWith(visibleIds);
+        _selectedItems.IntersectWith(candidateIds);
         // Scales and the active channel are reconciled after _items is swapped, because the
         // normalization inside it looks channels up in the new tree.
         ReconcileScientificState(oldItems, candidate, oldActiveSource);
