@@ -7,7 +7,7 @@ public sealed class DecodedWindowCacheOptions
 {
     public DecodedWindowCacheOptions(
         int maxEntries = 256,
-        long maxBytes = 64L * 1024 * 1024,
+        long maxBytes = DecodedDataMemoryBudgetOptions.DefaultGlobalBytes,
         long? maxBytesPerDocument = null,
         long? maxSingleRequestBytes = null,
         long? foregroundReserveBytes = null,
