@@ -24,9 +24,9 @@ public static class WaveformPresentationRangeResolver
         // and falls through to the fallback.
         foreach (WaveformSeries series in row.Series)
         {
-            (double range0, double range1) = MapRange(series);
-            minimum = Math.Min(minimum, range0);
-            maximum = Math.Max(maximum, range1);
+            (double seriesMin, double seriesMax) = MapRange(series);
+            minimum = Math.Min(minimum, seriesMin);
+            maximum = Math.Max(maximum, seriesMax);
         }
 
         if (AmplitudeRange.TryCreate(minimum, maximum, out AmplitudeRange range))

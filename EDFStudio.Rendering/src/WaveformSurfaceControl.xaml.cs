@@ -796,9 +796,9 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
         }
         // Positions are taken relative to the overlay, which sits outside the scroll viewer, so
         // the guide is not shifted by vertical scrolling.
-        var tablet = e.GetPosition(HoverGuideOverlay).X;
+        var pointerX = e.GetPosition(HoverGuideOverlay).X;
         HoverGuideLine.Height = Math.Max(0, HoverGuideOverlay.ActualHeight);
-        Canvas.SetLeft(HoverGuideLine, tablet);
+        Canvas.SetLeft(HoverGuideLine, pointerX);
         Canvas.SetTop(HoverGuideLine, 0);
         // Times before zero are shown as zero.
         HoverTimeText.Text = _timeAxis.Format(Math.Max(0, time));
@@ -806,8 +806,8 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
         var badgeWidth = HoverTimeBadge.DesiredSize.Width;
         // The badge sits 8 DIPs right of the guide and flips to the left when it would overflow.
         // The left edge is never negative.
-        var placeToRight = tablet + 8 + badgeWidth <= HoverGuideOverlay.ActualWidth;
-        var desiredBadgeLeft = placeToRight ? tablet + 8 : tablet - badgeWidth - 8;
+        var placeToRight = pointerX + 8 + badgeWidth <= HoverGuideOverlay.ActualWidth;
+        var desiredBadgeLeft = placeToRight ? pointerX + 8 : pointerX - badgeWidth - 8;
         var badgeLeft = Math.Max(0, desiredBadgeLeft);
         Canvas.SetLeft(HoverTimeBadge, badgeLeft);
         Canvas.SetTop(HoverTimeBadge, 6);
@@ -1631,12 +1631,12 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
             return false;
         }
         // The subplot index is the row index into _series. It is not a source channel number.
-        var channelIndex = SubplotIndex(subplot);
-        if (channelIndex < 0 || channelIndex >= _series.Count)
+        var row = SubplotIndex(subplot);
+        if (row < 0 || row >= _series.Count)
         {
             return false;
         }
-        var series = _series[channelIndex];
+        var series = _series[row];
         var limits = subplot.Axes.GetLimits();
         var coordinates = subplot.GetCoordinates(pixel);
         if (!WaveformMeasurementMath.TryResolvePoint(
