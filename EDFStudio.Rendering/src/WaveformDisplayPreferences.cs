@@ -25,7 +25,7 @@ public sealed record WaveformDisplayPreferences(double LabelGutterWidth, bool Au
     /// <summary>
     /// Normalize clamps this to 2 through 9, so a saved 12 reads back as 9.
     /// </summary>
-    public int NumericSignificantFigures { get; init; } = 4;
+    public int NumericSignificantFigures { get; init; } = NumericPresentationPolicy.DefaultSignificantFigures;
     public SignalPalettePreference SignalPalette { get; init; } = SignalPalettePreference.Theme;
     public bool WheelControlsAmplitude { get; init; }
     public bool ExpandedToolRail { get; init; }

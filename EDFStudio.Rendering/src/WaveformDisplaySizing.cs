@@ -56,7 +56,7 @@ public static class WaveformDisplaySizing
                 ? "Unnamed channel".Length
                 : label.Trim().Length);
         // Approximate glyph width plus margins and the optional source number.
-        return Math.Clamp(16.0 + (longest + (includeSourceNumber ? 5 : 0)) * 7.2, 72.0, 260.0);
+        return Math.Clamp(16.0 + (longest + (includeSourceNumber ? 5 : 0)) * 7.2, WaveformDisplayPreferences.MinimumLabelGutterWidth, WaveformDisplayPreferences.MaximumLabelGutterWidth);
     }
 
     /// <summary>Shortens a label by replacing its middle with an ellipsis so

@@ -36,7 +36,7 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
     private IReadOnlyList<WaveformPresentationSeriesRow> _presentationRows = Array.Empty<WaveformPresentationSeriesRow>();
     private IReadOnlyList<AnnotationOverlay> _annotationOverlays = Array.Empty<AnnotationOverlay>();
     private AnnotationOverlayPresentation _annotationPresentation = AnnotationOverlayPresentation.Default;
-    private WaveformStackGeometry _stackGeometry = WaveformStackGeometry.Create(0, 0, 140);
+    private WaveformStackGeometry _stackGeometry = WaveformStackGeometry.Create(0, 0, WaveformStackGeometry.NormalMinimumRowHeight);
     private WaveformTimeAxisContext _timeAxis = WaveformTimeAxisContext.Elapsed;
     private Window? _hostWindow;
     private const double AnnotationHitTestPixels = 5.0;
@@ -51,7 +51,7 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
     /// Starting gutter width, used until UpdateEffectiveLabelWidth runs. Every later value is
     /// clamped to 72–260.
     /// </summary>
-    private double _effectiveLabelGutterWidth = 104;
+    private double _effectiveLabelGutterWidth = WaveformDisplayPreferences.DefaultLabelGutterWidth;
     private EDFStudio.Core.Measurements.RegionAdjustmentPart _adjustmentPart;
     private double _adjustmentOriginSeconds;
     private double _adjustmentPixels;
@@ -679,7 +679,7 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
                 _displayPreferences.ShowSourceChannelNumber)
             : _displayPreferences.LabelGutterWidth;
         // Both auto-fit and manual widths end up within 72–260 DIPs.
-        _effectiveLabelGutterWidth = Math.Clamp(_effectiveLabelGutterWidth, 72, 260);
+        _effectiveLabelGutterWidth = Math.Clamp(_effectiveLabelGutterWidth, WaveformDisplayPreferences.MinimumLabelGutterWidth, WaveformDisplayPreferences.MaximumLabelGutterWidth);
     }
 
     private void OnLabelGutterDragDelta(object sender, DragDeltaEventArgs e)
@@ -705,7 +705,7 @@ public partial class WaveformSurfaceControl : UserControl, IWaveformSurface
 
     private void ApplyManualLabelWidth(double requestedWidth)
     {
-        var width = Math.Clamp(requestedWidth, 72, 260);
+        var width = Math.Clamp(requestedWidth, WaveformDisplayPreferences.MinimumLabelGutterWidth, WaveformDisplayPreferences.MaximumLabelGutterWidth);
         // Setting a manual width also turns auto-fit off, so the next series change does not
         // override the user's width. An unchanged result raises nothing.
         var next = _displayPreferences with { LabelGutterWidth = width, AutoFitLabels = false };
