@@ -22,7 +22,7 @@ public sealed record ExportProgress(long Completed, long? Total)
 }
 
 /// <summary>
-/// The one culture and encoding rule set of every export (INV-03): invariant numbers and UTF-8
+/// The one culture and encoding rule set of every export: invariant numbers and UTF-8
 /// without a byte order mark.
 /// </summary>
 public static class ExportFormatting

@@ -3,12 +3,12 @@ using EDFStudio.Core.Edf;
 namespace EDFStudio.App.Export;
 
 /// <summary>
-/// Streaming Metadata CSV exporter (F05 recommendation 8; the "stream the remaining export
-/// formats" work). The column schema matches 0.2.0 byte-for-byte, row order included, so a
+/// Streaming Metadata CSV exporter.
+/// The column schema matches 0.2.0 byte-for-byte, row order included, so a
 /// downstream reader sees no change.
 ///
 /// Recording rows come first, then one block per channel in file order. Values are written
-/// with invariant-culture formatting (INV-03): the recording fields are already text
+/// with invariant-culture formatting: the recording fields are already text
 /// from the tolerant header reader, and the channel numbers go through invariant round-trip
 /// helpers.
 /// </summary>
@@ -39,7 +39,7 @@ public sealed class MetadataCsvExporter : IExporter
     public ExportKind Kind => new("metadata-csv");
 
     /// <summary>
-    /// The four export-only identification fields (`BLOCKED-03` acknowledgment): present only
+    /// The four export-only identification fields: present only
     /// when the user opts in.
     /// </summary>
     public static IReadOnlyList<string> SensitiveIdentificationFields =>

@@ -3,8 +3,8 @@ using EDFStudio.Core.Edf;
 namespace EDFStudio.App.Export;
 
 /// <summary>
-/// The shared field projection for the Metadata CSV export and the IV-02 HTML report's
-/// metadata table. Both walk this one projection with one culture ruleset (INV-03), so they
+/// The shared field projection for the Metadata CSV export and the HTML report's
+/// metadata table. Both walk this one projection with one culture ruleset, so they
 /// cannot drift apart.
 /// </summary>
 /// <remarks>
@@ -16,7 +16,7 @@ public static class MetadataProjection
     /// <summary>The placeholder written for a null or whitespace text field.</summary>
     public const string Blank = "(blank)";
 
-    /// <summary>The four export-only identification fields acknowledged under BLOCKED-03.</summary>
+    /// <summary>The four export-only identification fields.</summary>
     public static IReadOnlyList<string> SensitiveIdentificationFields { get; } =
         ["patient_id", "recording_id", "start_date", "start_time"];
 

@@ -4,14 +4,14 @@ using EDFStudio.Rendering;
 namespace EDFStudio.App.Export;
 
 /// <summary>
-/// The single-file standalone HTML recording report exporter (F11, F05 recommendation 8). It
+/// The single-file standalone HTML recording report exporter. It
 /// assembles the HTML document from the already-captured
 /// <see cref="RecordingReportModel"/> and pushes the rasterization plus the UTF-8 encoding
 /// onto the thread pool, so the UI stays responsive.
 /// </summary>
 /// <remarks>
 /// The report is deliberately NOT streamed: the rasterization decides whether the single-file
-/// waveform image was included (BLOCKED-02), and it runs here in the exporter rather than on
+/// waveform image was included, and it runs here in the exporter rather than on
 /// the caller. The bytes still go through <see cref="IExporter"/>, so the progress and
 /// cancellation behaviour is shared with the CSV formats.
 /// </remarks>
