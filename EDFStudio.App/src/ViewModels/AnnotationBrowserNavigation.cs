@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace EDFStudio.App.ViewModels;
 
 /// <summary>
-/// Pure row-based selection navigation for the Annotation Browser (§4.6, §5.2 in
-/// <c>docs/46_ANNOTATION_BROWSER_IMPLEMENTATION_SPEC.md</c>). Moves over the supplied rows by
+/// Pure row-based selection navigation for the Annotation Browser.
+/// Moves over the supplied rows by
 /// position and stable identity, so identical onsets and texts never jump to an arbitrary
 /// representative. Moving the selection does <b>not</b> activate the jump command, so a
 /// jump to the selected row is always an explicit separate action by the caller.

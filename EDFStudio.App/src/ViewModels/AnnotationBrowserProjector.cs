@@ -7,12 +7,12 @@ using EDFStudio.Rendering;
 namespace EDFStudio.App.ViewModels;
 
 /// <summary>
-/// Pure deterministic projection described in
-/// <c>docs/41_ANNOTATION_BROWSER_SPEC.md</c> §4. No WPF, file-system, preference, or ambient time
+/// Pure deterministic projection.
+/// No WPF, file-system, preference, or ambient time
 /// source dependency — every input is an explicit argument and the result is fully determined by
 /// the inputs, so identical inputs yield byte-identical outputs. Drill-down stability deliberately
 /// relies on the owner's original core-validated list; a prepared rendering snapshot is never
-/// accepted as a replacement core list (§4.4).
+/// accepted as a replacement core list.
 /// </summary>
 public static class AnnotationBrowserProjector
 {
@@ -21,7 +21,7 @@ public static class AnnotationBrowserProjector
 
     /// <summary>
     /// Applies search, event type, optional visible window, time range, and sort order in that
-    /// deterministic order (§3.2-§3.5). Without an explicit sort mode the result is ordered by
+    /// deterministic order. Without an explicit sort mode the result is ordered by
     /// onset; equal primary keys fall back to the original recording order.
     /// </summary>
     public static IReadOnlyList<AnnotationBrowserItem> Project(
@@ -71,7 +71,7 @@ public static class AnnotationBrowserProjector
         };
 
         // Source index is the total-order tie-breaker so logically identical inputs always yield
-        // byte-identical output regardless of any prior grouping (§4.2).
+        // byte-identical output regardless of any prior grouping.
         return ordered.ThenBy(x => x.SourceIndex).ToList();
     }
 
@@ -135,7 +135,7 @@ public static class AnnotationBrowserProjector
                 continue;
             }
 
-            // Emit a group once, at its first member, as an aggregate (§5.3) rather than N rows.
+            // Emit a group once, at its first member, as an aggregate rather than N rows.
             if (emitted.Add(key))
             {
                 rows.Add(aggregate.ToGroup(key));
@@ -147,7 +147,7 @@ public static class AnnotationBrowserProjector
 
     /// <summary>
     /// A group's reversible-filter key: origin, event kind, and text, without the duration value
-    /// so a single-event group can still enter drill-down (§4.3). Empty text is a legal literal group.
+    /// so a single-event group can still enter drill-down. Empty text is a legal literal group.
     /// </summary>
     public static AnnotationGroupKey GroupKey(AnnotationBrowserItem item)
     {
@@ -164,7 +164,7 @@ public static class AnnotationBrowserProjector
 
     /// <summary>
     /// The window intersection used by the browser's "visible window only"
-    /// filter (§3.1): a point at the exclusive window end is excluded, and a duration event touching
+    /// filter: a point at the exclusive window end is excluded, and a duration event touching
     /// the window by its boundary alone is excluded because its end is exclusive.
     /// </summary>
     public static bool Intersects(AnnotationOverlay annotation, ActiveTimeWindow window)

@@ -6,8 +6,7 @@ namespace EDFStudio.App.ViewModels;
 
 /// <summary>
 /// One row of the annotation list. A point annotation keeps its onset label; a duration event also
-/// carries its duration so a time-interval annotation is shown as time onset plus duration
-/// (specification §12 item 5, domain §4.3).
+/// carries its duration so a time-interval annotation is shown as time onset plus duration.
 /// </summary>
 public sealed class AnnotationListItem
 {
@@ -37,8 +36,7 @@ public sealed class AnnotationListItem
     public string DisplayText => Overlay.HasText ? Overlay.Text : NoTextLabel;
 
     /// <summary>
-    /// A full spoken label: verbosity never hides the onset, duration, or text
-    /// (UI_SPEC §14.4 item 4).
+    /// A full spoken label: verbosity never hides the onset, duration, or text.
     /// </summary>
     public string AccessibleName =>
         Overlay.IsDurationEvent
