@@ -145,7 +145,7 @@ public sealed class AmplitudeDeltaState
         get
         {
             // Kinds with no text of their own, including Empty, give an empty summary line.
-            var body = Kind switch
+            return Kind switch
             {
                 AmplitudeDeltaKind.Waiting =>
                     "Two-point: first marker placed — click the second marker for Δamplitude.",
@@ -155,7 +155,6 @@ public sealed class AmplitudeDeltaState
                 AmplitudeDeltaKind.Unavailable => "Amplitude delta unavailable — " + Message,
                 _ => string.Empty,
             };
-            return body;
         }
     }
 }
