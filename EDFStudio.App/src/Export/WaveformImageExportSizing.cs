@@ -33,7 +33,7 @@ public static class WaveformImageExportSizing
         {
             WaveformImageResolutionPreset.Standard => 1,
             WaveformImageResolutionPreset.High => 2,
-            WaveformImageResolutionPreset.Print => 3,
+            WaveformImageResolutionPreset.Print => MaximumScale,
             _ => throw new ArgumentOutOfRangeException(nameof(preset), preset, "Unknown image resolution preset."),
         };
 

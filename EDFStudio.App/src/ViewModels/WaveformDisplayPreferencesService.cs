@@ -122,7 +122,7 @@ public sealed partial class FileWaveformDisplayPreferencesStore : IWaveformDispl
         WaveformRowDensity Density,
         double DefaultWindowDurationSeconds = 10.0,
         WaveformTimeDisplayMode DefaultTimeDisplayMode = default,
-        int NumericSignificantFigures = 4,
+        int NumericSignificantFigures = NumericPresentationPolicy.DefaultSignificantFigures,
         SignalPalettePreference SignalPalette = default,
         bool WheelControlsAmplitude = false,
         bool ExpandedToolRail = false,
