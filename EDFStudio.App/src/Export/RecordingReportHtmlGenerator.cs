@@ -141,11 +141,11 @@ public static class RecordingReportHtmlGenerator
             // its own fields in order without matching by name. This relies on every channel
             // listing the same fields in the same order; if a channel has a different field count,
             // its cells shift and the row width no longer matches the header.
-            var choiceFields = metadata.Channels[0].Fields.Select(f => f.Field).ToList();
+            var fieldNames = metadata.Channels[0].Fields.Select(f => f.Field).ToList();
             sb.Append("<h3>Channels</h3>\n");
             sb.Append("<div class=\"scroll\"><table><caption>Per-channel technical metadata</caption>\n<thead><tr>");
             sb.Append("<th scope=\"col\">index</th>");
-            foreach (var label in choiceFields)
+            foreach (var label in fieldNames)
             {
                 sb.Append("<th scope=\"col\">").Append(H(label)).Append("</th>");
             }

@@ -422,8 +422,8 @@ public sealed class ChannelTableController
         // unchanged.
         bool changed = ApplyVisibleSet([index]);
         string label = Short(_document.Channels[index].Label);
-        string noun = changed ? $"Only {label} is visible." : $"Visibility unchanged: only {label} is visible.";
-        return ChannelActionResult.Applied(changed, changed, false, VisibleCount, SelectedCount, noun);
+        string message = changed ? $"Only {label} is visible." : $"Visibility unchanged: only {label} is visible.";
+        return ChannelActionResult.Applied(changed, changed, false, VisibleCount, SelectedCount, message);
     }
 
     private ChannelActionResult ShowOnlySelected()
@@ -441,18 +441,18 @@ public sealed class ChannelTableController
 
     private ChannelActionResult Visibility(bool changed, string noopHint)
     {
-        string noun = changed
+        string message = changed
             ? $"{VisibleCount} channel{Plural(VisibleCount)} visible; {SelectedCount} selected."
             : $"Visibility unchanged: {noopHint}.";
-        return ChannelActionResult.Applied(changed, changed, false, VisibleCount, SelectedCount, noun);
+        return ChannelActionResult.Applied(changed, changed, false, VisibleCount, SelectedCount, message);
     }
 
     private ChannelActionResult Selection(bool changed)
     {
-        string noun = changed
+        string message = changed
             ? $"{SelectedCount} row{Plural(SelectedCount)} selected; {VisibleCount} visible."
             : "Selection unchanged.";
-        return ChannelActionResult.Applied(changed, false, true, VisibleCount, SelectedCount, noun);
+        return ChannelActionResult.Applied(changed, false, true, VisibleCount, SelectedCount, message);
     }
 
     private static string Plural(int n) => n == 1 ? string.Empty : "s";
