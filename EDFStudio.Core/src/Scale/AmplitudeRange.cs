@@ -4,8 +4,8 @@ namespace EDFStudio.Core.Scale;
 /// A finite amplitude interval, in physical units, for one channel.
 /// </summary>
 /// <remarks>
-/// Channel scale is display state (see ADR 0009), so this sits under <c>Scale/</c> alongside the
-/// other zoom, window and navigation state — it does not cross the BCL parsing boundary (ADR 0008).
+/// Channel scale is display state, so this sits under <c>Scale/</c> alongside the
+/// other zoom, window and navigation state — it does not cross the BCL parsing boundary.
 /// </remarks>
 public readonly record struct AmplitudeRange
 {

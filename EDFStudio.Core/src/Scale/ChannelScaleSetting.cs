@@ -4,7 +4,7 @@ namespace EDFStudio.Core.Scale;
 
 /// <summary>
 /// How one channel's vertical display scale is chosen. The default is
-/// <see cref="AmplitudeScaleMode.Automatic"/> (ADR 0009).
+/// <see cref="AmplitudeScaleMode.Automatic"/>.
 /// </summary>
 public sealed class ChannelScaleSetting : IEquatable<ChannelScaleSetting>
 {
@@ -26,7 +26,7 @@ public sealed class ChannelScaleSetting : IEquatable<ChannelScaleSetting>
     /// <summary>The user-chosen range, or <c>null</c> when <see cref="Mode"/> is automatic.</summary>
     public AmplitudeRange? ManualRange { get; }
 
-    /// <summary>Uses a manually chosen range, kept independently of the channel (ADR 0009).</summary>
+    /// <summary>Uses a manually chosen range, kept independently of the channel.</summary>
     public static ChannelScaleSetting Manual(AmplitudeRange range) =>
         new(AmplitudeScaleMode.Manual, range);
 
