@@ -142,19 +142,7 @@ public sealed class AvalonDockWorkbenchHost : ContentControl, IWorkbenchHost, IW
             CanClose = reg.CanClose,
             CanFloat = reg.CanClose,
         };
-        document.Closing += (_, e) =>
-        {
-            // Closes caused by a layout rebuild are never offered to DocumentClosing, so listeners
-            // cannot cancel them.
-            if (_suspendFrameworkEvents)
-            {
-                return;
-            }
-            var args = new WorkbenchDocumentClosingEventArgs(id);
-            DocumentClosing?.Invoke(this, args);
-            // Any listener that sets Cancel keeps the document open.
-            e.Cancel = args.Cancel;
-        };
+        document.Closing += OnDocumentClosing;
 
         _documentPane.Children.Add(document);
         _hosted[id] = document;
@@ -586,13 +574,15 @@ public sealed class AvalonDockWorkbenchHost : ContentControl, IWorkbenchHost, IW
         // be re-established (idempotent: -= then +=).
         foreach (var document in _hosted.Values)
         {
-            document.Closing -= OnRestoredDocumentClosing;
-            document.Closing += OnRestoredDocumentClosing;
+            document.Closing -= OnDocumentClosing;
+            document.Closing += OnDocumentClosing;
         }
     }
 
-    private void OnRestoredDocumentClosing(object? sender, System.ComponentModel.CancelEventArgs e)
+    private void OnDocumentClosing(object? sender, System.ComponentModel.CancelEventArgs e)
     {
+        // Closes caused by a layout rebuild are never offered to DocumentClosing, so listeners
+        // cannot cancel them.
         if (_suspendFrameworkEvents)
         {
             return;
@@ -601,6 +591,7 @@ public sealed class AvalonDockWorkbenchHost : ContentControl, IWorkbenchHost, IW
         {
             var args = new WorkbenchDocumentClosingEventArgs(WorkbenchItemId.FromSerialized(contentId));
             DocumentClosing?.Invoke(this, args);
+            // Any listener that sets Cancel keeps the document open.
             e.Cancel = args.Cancel;
         }
     }
