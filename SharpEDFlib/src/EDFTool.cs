@@ -99,8 +99,8 @@ namespace SharpEDFlib
         {
             var version = GetEDFlibVersion();
             // The native version number encodes major times 100 plus minor, e.g. 125 gives "1.25".
-            // The minor part is not zero-padded, so 105 gives "1.5".
-            return $"{version / 100}.{version % 100}";
+            // The minor part is zero-padded to two digits, so 105 gives "1.05".
+            return $"{version / 100}.{version % 100:D2}";
         }
 
         public static bool IsFileInUse(string filePath)

@@ -1,5 +1,6 @@
 using System.Globalization;
 using EDFStudio.Core.Measurements;
+using EDFStudio.Core.Signals;
 using EDFStudio.Core.Timing;
 using EDFStudio.Rendering;
 
@@ -24,13 +25,13 @@ public static class ExactRegionEditorModel
             context.ActiveSampleAxis is { } axis)
         {
             SampleClock clock = SampleClock.FromSampleRate(axis.SampleRate);
-            // Both bounds round down and are clamped to the channel length, so the shown sample
-            // fields may differ from the exact seconds of the region.
+            // The start rounds down and the exclusive end rounds up, as the region's statistics
+            // align it, and both are clamped to the channel length.
             SampleRange range = clock.ToSampleRange(
                     context.Region.Start.Seconds,
                     context.Region.End.Seconds,
-                    SampleRounding.Floor,
-                    SampleRounding.Floor)
+                    WindowAlignment.StartRounding,
+                    WindowAlignment.EndRounding)
                 .ClampTo(axis.TotalSamples);
             start = range.StartSample.ToString(CultureInfo.InvariantCulture);
             end = range.EndSample.ToString(CultureInfo.InvariantCulture);

@@ -57,10 +57,7 @@ public static class MetadataFormatter
         // parse fall through to the raw join below rather than throwing.
         if (datePart.Length > 0 && timePart.Length > 0)
         {
-            string raw = datePart + " " + timePart;
-            // Two-digit years follow the invariant calendar's two-digit-year rule, so years near
-            // 2000 may land in either century.
-            if (DateTime.TryParseExact(raw, "dd.MM.yy HH.mm.ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dt))
+            if (RecordingTimeAxisFactory.TryParseRecordingStart(datePart, timePart, out DateTime dt))
             {
                 return dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             }

@@ -248,10 +248,8 @@ public sealed class ComparisonSession : IDisposable
         {
             EnsureActive();
             oldCancellation = _operationCancellation;
-            // The generation advances only when an operation is still outstanding. After
-            // TryComplete or a state change has cleared it, the new operation reuses the current
-            // generation, and the fresh operation id alone tells it apart from older contexts.
-            if (oldCancellation is not null) _generation = _generation.Next();
+            // The generation advances for every operation, so an older context never shares it.
+            _generation = _generation.Next();
             _operationCancellation = new CancellationTokenSource();
             _operationId = Guid.NewGuid();
             context = new ComparisonOperationContext(Id, _operationId.Value, _generation, _operationCancellation.Token);

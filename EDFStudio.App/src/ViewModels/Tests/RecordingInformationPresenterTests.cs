@@ -23,6 +23,7 @@ public sealed class RecordingInformationPresenterTests
         Assert.Contains(rows, r => r.Id == "channel:unit" && r.DisplayValue == "uV");
         Assert.Contains(rows, r => r.Id == "recording:patient" && r.DisplayValue == "P1");
         Assert.Contains(rows, r => r.Id == "recording:channels" && r.DisplayValue == "3");
+        Assert.Contains(rows, r => r.Id == "recording:start" && r.DisplayValue == "2060-01-01 12:00:00");
     }
 
     [Fact]
@@ -80,7 +81,7 @@ public sealed class RecordingInformationPresenterTests
             Version = "0",
             PatientId = "P1",
             RecordingId = "R1",
-            StartDate = "01.01.26",
+            StartDate = "01.01.60",
             StartTime = "12.00.00",
             RecordDurationSeconds = 1.0,
             RecordCount = 60,

@@ -129,7 +129,7 @@ public sealed class MeasurementsTests
     {
         var document = Recordings.InMemory();
         var region = new SelectedTimeRegion(document.Id, TimePosition.FromSeconds(1), TimePosition.FromSeconds(2.5));
-        ExactRegionEditorContext Context(int? active) => new(document.Id, 4, region,
+        ExactRegionEditorContext Context(int? active, SelectedTimeRegion? selected = null) => new(document.Id, 4, selected ?? region,
             [new RegionSampleAxis(0, "EEG Fp1", 100, 400), new RegionSampleAxis(1, "EEG Fp2", 0, 0)], active);
 
         var samples = ExactRegionEditorModel.Format(Context(0), RegionTimeDisplayMode.ActiveChannelSamples, RegionEditBasis.StartAndDuration);
@@ -140,6 +140,9 @@ public sealed class MeasurementsTests
         Assert.Equal(("00:00:01", "00:00:02.5"), (elapsed.Start, elapsed.End));
         Assert.Equal("1", noAxis.Start);
         Assert.StartsWith("Select an ordinary active channel", noAxis.ModeDescription);
+        var endingPartwayPastASample = new SelectedTimeRegion(document.Id, TimePosition.FromSeconds(1), TimePosition.FromSeconds(2.005));
+        var partSample = ExactRegionEditorModel.Format(Context(0, endingPartwayPastASample), RegionTimeDisplayMode.ActiveChannelSamples, RegionEditBasis.StartAndEnd);
+        Assert.Equal(("100", "201", "101"), (partSample.Start, partSample.End, partSample.Duration));
 
         var bySamples = ExactRegionEditorModel.TryApply(Context(0), RegionTimeDisplayMode.ActiveChannelSamples, RegionEditBasis.EndAndDuration, "", "300", "50");
         var bySeconds = ExactRegionEditorModel.TryApply(Context(0), RegionTimeDisplayMode.Seconds, RegionEditBasis.StartAndDuration, "0.5", "", "1");
