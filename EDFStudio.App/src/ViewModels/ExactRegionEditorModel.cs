@@ -27,11 +27,10 @@ public static class ExactRegionEditorModel
             SampleClock clock = SampleClock.FromSampleRate(axis.SampleRate);
             // The start rounds down and the exclusive end rounds up, as the region's statistics
             // align it, and both are clamped to the channel length.
-            SampleRange range = clock.ToSampleRange(
+            SampleRange range = WindowAlignment.RangeFor(
+                    clock,
                     context.Region.Start.Seconds,
-                    context.Region.End.Seconds,
-                    WindowAlignment.StartRounding,
-                    WindowAlignment.EndRounding)
+                    context.Region.End.Seconds)
                 .ClampTo(axis.TotalSamples);
             start = range.StartSample.ToString(CultureInfo.InvariantCulture);
             end = range.EndSample.ToString(CultureInfo.InvariantCulture);

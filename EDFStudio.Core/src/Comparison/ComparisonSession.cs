@@ -247,9 +247,8 @@ public sealed class ComparisonSession : IDisposable
         lock (_gate)
         {
             EnsureActive();
-            oldCancellation = _operationCancellation;
             // The generation advances for every operation, so an older context never shares it.
-            _generation = _generation.Next();
+            oldCancellation = AdvanceGenerationLocked();
             _operationCancellation = new CancellationTokenSource();
             _operationId = Guid.NewGuid();
             context = new ComparisonOperationContext(Id, _operationId.Value, _generation, _operationCancellation.Token);
