@@ -84,7 +84,6 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
             // Validation throws EdfLoadException, which the handler below rethrows unchanged, so
             // an unsupported extension is reported as its own kind and not as Unknown.
             ValidateSupportedFile(filePath);
-            _currentFilePath = filePath;
 
             // Read header
             var header = _headerReader.Read(filePath);
@@ -146,6 +145,7 @@ public sealed class SharpEdfReader : IEdfReader, IProgressReportingEdfReader
             }
 
             Channels = channels;
+            _currentFilePath = filePath;
             _logger.LogInformation($"Extracted metadata for {channels.Count} channels");
 
             return Task.CompletedTask;

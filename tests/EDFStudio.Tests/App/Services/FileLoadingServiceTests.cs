@@ -115,6 +115,12 @@ public sealed class FileLoadingServiceTests : IDisposable
         var presentation = LoadErrorPresentation.Map(notFound.Error, missing);
         Assert.Equal(("File not found", "gone.edf"), (presentation.Title, presentation.FileName));
         Assert.Equal(0, _workspace.DocumentCount);
+
+        using var reader = new EdfReaderFactory(new EdfHeaderReader(), new ConsoleLogger("tests")).Create();
+        await reader.Open(Write("kept.edf", EDFileType.EDFPlus, writer => writer.WritePhysicalSamples(Enumerable.Range(0, 10).Select(i => i * 1.5).ToArray())));
+        await Assert.ThrowsAsync<EdfLoadException>(() => reader.Open(notEdf));
+        var keptSamples = await reader.ReadPhysicalSamples(0, new SignalWindow { StartTimeSeconds = 0, EndTimeSeconds = 1 });
+        Assert.Equal(13.5, keptSamples[9], 0.05);
     }
 
     private string Write(string name, EDFileType fileType, Action<EDFWriter> writeData)
